@@ -1,8 +1,8 @@
-using Ryken;
-using Ryken.Devices;
-using Ryken.Extensions;
-using Ryken.Helpers;
-using RykenTube;
+using Telvimex;
+using Telvimex.Devices;
+using Telvimex.Extensions;
+using Telvimex.Helpers;
+using TelvimexTube;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,8 +22,6 @@ using Windows.UI.Xaml.Documents;
 using Windows.Foundation;
 using Windows.Web.Http.Headers;
 using Windows.Web.Http;
-using RykenLibrary;
-using XCast;
 using Windows.Media.Casting;
 using myTube.Playback.Helpers;
 using Windows.Media.Playback;
@@ -40,7 +38,6 @@ using Windows.Media.Core;
 using Windows.UI.Popups;
 using Windows.Devices.Enumeration;
 using Windows.Web;
-using RykenLibrary.Core;
 using Windows.Media.PlayTo;
 using Windows.Media;
 using Windows.Foundation.Collections;
@@ -64,9 +61,9 @@ namespace myTube.Playback.Handlers
         private YouTubeEntry attemptedEntry;
         private YouTubeInfo attemptedInfo;
         private YouTubeInfo currentInfo;
-        private YouTubeQuality attemptedQuality = YouTubeQuality.QualityLow144P;
+        private YouTubeQuality attemptedQuality = YouTubeQuality.Q144p;
         private TimeSpan seekTo = TimeSpan.Zero;
-        private YouTubeQuality quality = YouTubeQuality.QualityLow144P;
+        private YouTubeQuality quality = YouTubeQuality.Q144p;
 
         private MediaElement VideoElement;
         private MediaElement AudioElement;
@@ -126,7 +123,7 @@ namespace myTube.Playback.Handlers
             {
                 // Background audio needs the Anniversary Update and is not offered on mobile
                 // devices.
-                return ApiInformationHelper.IsAnniversaryUpdate() ? DeviceInfo.GetForCurrentDevice().DeviceFamily != Ryken.Devices.DeviceFamily.Mobile : false;
+                return ApiInformationHelper.IsAnniversaryUpdate() ? DeviceInfo.GetForCurrentDevice().DeviceFamily != Telvimex.Devices.DeviceFamily.Mobile : false;
             }
             protected set
             {
@@ -323,7 +320,7 @@ namespace myTube.Playback.Handlers
                 case MediaElementState.Buffering:
                     // The audio pauses while the video buffers so it does not run on ahead of the
                     // picture.
-                    State = VideoHandlerState.Buffering;
+                    State = VideoHandlerState.Loading;
                     if (AudioElement.HasMedia())
                     {
                         AudioElement.Pause();
@@ -340,10 +337,10 @@ namespace myTube.Playback.Handlers
                     }
                     break;
                 case MediaElementState.Closed:
-                    State = VideoHandlerState.NoVideo;
+                    State = VideoHandlerState.Closed;
                     break;
                 case MediaElementState.Stopped:
-                    State = VideoHandlerState.Stopped;
+                    State = VideoHandlerState.Ended;
                     if (AudioElement.HasMedia())
                     {
                         AudioElement.Stop();
@@ -410,20 +407,20 @@ namespace myTube.Playback.Handlers
                     var result = await setCastingConnectionSource();
                     Helper.Write(Tag, $"Casting connection status: {result}");
                     if(result == CastingConnectionErrorStatus.Succeeded)
-                        UpdateThumbnail(ThumbnailQuality.HighQuality);
+                        UpdateThumbnail(ThumbnailQuality.High);
                     else
                         await CancelCasting();
                 }
                 else
                 {
-                    UpdateThumbnail(ThumbnailQuality.HighQuality);
+                    UpdateThumbnail(ThumbnailQuality.High);
                 }
             }
             else
             {
-                // For the QualityHigh4320P case, the thumbnail set in open is kept instead of
+                // For the Audio case, the thumbnail set in open is kept instead of
                 // being removed.
-                if (quality != YouTubeQuality.QualityHigh4320P)
+                if (quality != YouTubeQuality.Audio)
                 {
                     RemoveThumbnail();
                 }
@@ -432,11 +429,11 @@ namespace myTube.Playback.Handlers
 
         protected override async Task<YouTubeQuality?> ChangeQualityOverride(YouTubeQuality quality)
         {
-            // Builds below 14000 refuse QualityHigh4320P, and returning null signals that nothing
+            // Builds below 14000 refuse Audio, and returning null signals that nothing
             // changed.
             if (Helper.OSVersion().Build < 14000)
             {
-                if (quality == YouTubeQuality.QualityHigh4320P)
+                if (quality == YouTubeQuality.Audio)
                     return null;
             }
             if (VideoElement != null)
@@ -633,16 +630,16 @@ namespace myTube.Playback.Handlers
                 if (createUriSource)
                 {
                     Helper.Write(Tag, "Setting audio player Uri");
-                    AudioElement.Source = info.GetLink(YouTubeQuality.QualityHigh4320P).ToUri(UriKind.Absolute);
+                    AudioElement.Source = info.GetLink(YouTubeQuality.Audio).ToUri(UriKind.Absolute);
                 }
                 else
                 {
                     Helper.Write(Tag, "Removing audio player Uri");
                     AudioElement.Source = null;
                 }
-                if (quality == YouTubeQuality.QualityHigh4320P)
+                if (quality == YouTubeQuality.Audio)
                 { 
-                    UpdateThumbnail(entry.Thumbnails[ThumbnailQuality.HighQuality], Stretch.UniformToFill);
+                    UpdateThumbnail(entry.Thumbnails[ThumbnailQuality.High], Stretch.UniformToFill);
                 }
                 else
                 {
@@ -677,7 +674,7 @@ namespace myTube.Playback.Handlers
                 tries = 0;
                 if (tcs != null)
                     tcs.TrySetException(ex);
-                State = VideoHandlerState.NoVideo;
+                State = VideoHandlerState.Closed;
 
                 return;
             }

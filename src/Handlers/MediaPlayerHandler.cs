@@ -99,12 +99,12 @@ namespace myTube.Playback.Handlers
             {
                 switch (mode)
                 {
-                    case AspectRatioMode.Fit:
+                    case AspectRatioMode.Default:
                         {
                             mpe.Stretch = Stretch.Uniform;
                         }
                         break;
-                    case AspectRatioMode.Fill:
+                    case AspectRatioMode.AlwaysFill:
                         {
                             mpe.Stretch = Stretch.UniformToFill;
                         }
@@ -444,8 +444,8 @@ namespace myTube.Playback.Handlers
                     try
                     {
                         Helper.Write(Tag, "Attempting to reopen audio player");
-                        // The reopen loads the Low144 link of the current info.
-                        var linkConstructor = currentInfo.GetLink(YouTubeQuality.Low144);
+                        // The reopen loads the Audio link of the current info.
+                        var linkConstructor = currentInfo.GetLink(YouTubeQuality.Audio);
                         if (linkConstructor != null)
                         {
                             audioPlayer.Source = MediaSource.CreateFromUri(linkConstructor.ToUri());
@@ -523,7 +523,7 @@ namespace myTube.Playback.Handlers
                     break;
                 case MediaPlayerState.Buffering:
                     {
-                        State = VideoHandlerState.Buffering;
+                        State = VideoHandlerState.Loading;
                         if (audio)
                         {
                             if (audioPlayer == null)
@@ -559,7 +559,7 @@ namespace myTube.Playback.Handlers
                     break;
                 case MediaPlayerState.Closed:
                     {
-                        State = VideoHandlerState.None;
+                        State = VideoHandlerState.Closed;
                     }
                     break;
                 case MediaPlayerState.Stopped:
@@ -614,7 +614,7 @@ namespace myTube.Playback.Handlers
                 // and the frame rate falls back to 30.
                 if (SharedSettings.SwitchTo24Hz)
                 {
-                    var details = await MediaFileDetails.GetFromYouTubeInfo(attemptedInfo.GetLink(YouTubeQuality.HD720, MediaLinkType.Video));
+                    var details = await MediaFileDetails.GetFromYouTubeInfo(attemptedInfo.GetLink(YouTubeQuality.Q720p, MediaLinkType.Video));
                     Framerate = details.FramesPerSecond;
                 }
                 else if (attemptedInfo != null && attemptedInfo.HasQuality(quality))
@@ -876,7 +876,7 @@ namespace myTube.Playback.Handlers
         /// <summary>
         /// The quality of video info which is attempted
         /// </summary>
-        TelvimexTube.YouTubeQuality attemptedQuality = TelvimexTube.YouTubeQuality.Medium360;
+        TelvimexTube.YouTubeQuality attemptedQuality = TelvimexTube.YouTubeQuality.Q360p;
 
         /// <summary>
         /// The entry of video info which is attempted
@@ -896,7 +896,7 @@ namespace myTube.Playback.Handlers
         /// <summary>
         /// The current quality of the streams
         /// </summary>
-        TelvimexTube.YouTubeQuality quality = TelvimexTube.YouTubeQuality.Medium360;
+        TelvimexTube.YouTubeQuality quality = TelvimexTube.YouTubeQuality.Q360p;
 
         /// <summary>
         /// Current video info
@@ -936,12 +936,12 @@ namespace myTube.Playback.Handlers
         }
 
         /// <summary>
-        /// Returns null without reopening when Low144 is asked for and background audio is
-        /// unavailable, since Low144 is the audio-only quality in this handler.
+        /// Returns null without reopening when Audio is asked for and background audio is
+        /// unavailable, since Audio is the audio-only quality in this handler.
         /// </summary>
         protected override async Task<YouTubeQuality?> ChangeQualityOverride(YouTubeQuality quality)
         {
-            if (!SupportsBackgroundAudio && quality == YouTubeQuality.Low144)
+            if (!SupportsBackgroundAudio && quality == YouTubeQuality.Audio)
             {
                 return null;
             }
@@ -1022,7 +1022,7 @@ namespace myTube.Playback.Handlers
                 {
                     tcs.TrySetException(ex);
                 }
-                State = VideoHandlerState.None;
+                State = VideoHandlerState.Closed;
 
                 return;
             }
@@ -1147,9 +1147,9 @@ namespace myTube.Playback.Handlers
                 {
                     Helper.Write(Tag, "Checking saved status of video");
 
-                    // Low144 is treated as the audio-only request. It looks for a Background
+                    // Audio is treated as the audio-only request. It looks for a Background
                     // transfer instead of a Video transfer.
-                    if (quality != YouTubeQuality.Low144)
+                    if (quality != YouTubeQuality.Audio)
                     {
                         UpdateThumbnail((Uri)null);
                         var def = transfer.GetTransferState(entry.ID, TransferType.Video);
@@ -1189,9 +1189,9 @@ namespace myTube.Playback.Handlers
                                 }
 
                                 // Saved files have no known stream quality. attemptedInfo is
-                                // cleared, so MediaOpened reports only Unknown as available and
+                                // cleared, so MediaOpened reports only Saved as available and
                                 // reads frame rate from its fallbacks.
-                                this.quality = attemptedQuality = YouTubeQuality.Unknown;
+                                this.quality = attemptedQuality = YouTubeQuality.Saved;
                                 attemptedInfo = null;
                                 
                                 videoPlayer.SetFileSource(asStorageFile);
@@ -1232,7 +1232,7 @@ namespace myTube.Playback.Handlers
                                     audioPlayer.SetUriSource(null);
                                 }
                                 audio = false;
-                                this.quality = attemptedQuality = YouTubeQuality.Unknown;
+                                this.quality = attemptedQuality = YouTubeQuality.Saved;
                                 attemptedInfo = null;
 
                                 videoPlayer.SetFileSource(storageFile);
@@ -1310,12 +1310,12 @@ namespace myTube.Playback.Handlers
                     this.attemptedInfo = info;
                     info.Allow60FPS = true;
 
-                    // When the info lacks the audio-only quality, a Low144 request becomes a
+                    // When the info lacks the audio-only quality, a Audio request becomes a
                     // normal 360p video open.
-                    if (quality == YouTubeQuality.Low144 && !info.HasQuality(YouTubeQuality.Low144))
+                    if (quality == YouTubeQuality.Audio && !info.HasQuality(YouTubeQuality.Audio))
                     {
                         Helper.Write(Tag, "Info does not have audio quality, setting to 360p");
-                        quality = YouTubeQuality.Medium360;
+                        quality = YouTubeQuality.Q360p;
                     }
 
                     /*
@@ -1504,7 +1504,7 @@ namespace myTube.Playback.Handlers
                     {
                         // Audio-only playback has no picture, so the highest-quality thumbnail is
                         // shown in its place. Other qualities clear it.
-                        if (quality == YouTubeQuality.Low144)
+                        if (quality == YouTubeQuality.Audio)
                         {
                             var thumbnail = entry.Thumbnails[ThumbnailQuality.Max];
                             UpdateThumbnail(thumbnail, Stretch.UniformToFill);

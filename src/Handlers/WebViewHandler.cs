@@ -1,8 +1,5 @@
-using myTube.Casting;
-using myTube.Settings;
 using Telvimex;
 using Telvimex.Helpers;
-using TelvimexTube.LegacyXml;
 using TelvimexTube;
 using System;
 using System.Collections.Generic;
@@ -358,7 +355,7 @@ namespace myTube.Playback.Handlers
                     return State = VideoHandlerState.Playing;
                 case 2:
                 case 5:
-                    return State = VideoHandlerState.Buffering;
+                    return State = VideoHandlerState.Loading;
                 case 3:
                     return State = VideoHandlerState.Paused;
                 case 4:
@@ -449,26 +446,25 @@ namespace myTube.Playback.Handlers
         {
             switch (qual)
             {
-                case YouTubeQuality.p144:
+                case YouTubeQuality.Q144p:
                     return "small";
-                case YouTubeQuality.p240:
+                case YouTubeQuality.Q240p:
                     return "medium";
-                case YouTubeQuality.p360:
+                case YouTubeQuality.Q360p:
                     return "large";
-                case YouTubeQuality.p720:
-                case YouTubeQuality.p720_60:
-                case YouTubeQuality.HD720:
+                case YouTubeQuality.Q720p:
+                case YouTubeQuality.Q720p60fps:
+                case YouTubeQuality.Q720p:
                     return "hd720";
-                case YouTubeQuality.p1080:
-                case YouTubeQuality.p1080_60:
-                case YouTubeQuality.HD1080:
+                case YouTubeQuality.Q1080p:
+                case YouTubeQuality.Q1080p60fps:
                     return "hd1080";
-                case YouTubeQuality.p1440:
-                case YouTubeQuality.p1440_60:
-                case YouTubeQuality.p2160:
-                case YouTubeQuality.p2160_60:
-                case YouTubeQuality.p2880:
-                case YouTubeQuality.p3072:
+                case YouTubeQuality.Q1440p:
+                case YouTubeQuality.Q1440p60fps:
+                case YouTubeQuality.Q2160p:
+                case YouTubeQuality.Q2160p60fps:
+                case YouTubeQuality.Q2880p:
+                case YouTubeQuality.Q3072p:
                     return "highres";
             }
 
@@ -476,7 +472,7 @@ namespace myTube.Playback.Handlers
         }
 
         /// <summary>
-        /// Inverse of qualityToString, but one-way lossy: "highres" always maps back to p2160_60
+        /// Inverse of qualityToString, but one-way lossy: "highres" always maps back to Q2160p60fps
         /// and "hd720" to p720, whatever was requested.
         /// </summary>
         private YouTubeQuality? stringToQuality(string qual)
@@ -484,17 +480,17 @@ namespace myTube.Playback.Handlers
             switch (qual)
             {
                 case "small":
-                    return YouTubeQuality.p144;
+                    return YouTubeQuality.Q144p;
                 case "medium":
-                    return YouTubeQuality.p240;
+                    return YouTubeQuality.Q240p;
                 case "large":
-                    return YouTubeQuality.p360;
+                    return YouTubeQuality.Q360p;
                 case "hd720":
-                    return YouTubeQuality.p720;
+                    return YouTubeQuality.Q720p;
                 case "hd1080":
-                    return YouTubeQuality.p1080;
+                    return YouTubeQuality.Q1080p;
                 case "highres":
-                    return YouTubeQuality.p2160_60;
+                    return YouTubeQuality.Q2160p60fps;
                 default:
                     return null;
             }

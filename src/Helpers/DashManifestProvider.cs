@@ -1,8 +1,9 @@
-using Ryken;
-using Ryken.Extensions;
-using Ryken.Media.Adaptive;
-using Ryken.Networking;
-using RykenTube;
+using Telvimex;
+using Telvimex.Extensions;
+using Telvimex.Helpers;
+using Telvimex.Media.Adaptive;
+using Telvimex.Networking;
+using TelvimexTube;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,7 +15,6 @@ using Windows.Security.Cryptography;
 using Windows.Storage.Streams;
 using Windows.Web.Http;
 using Windows.Web.Http.Headers;
-using XCast.Helpers;
 
 namespace myTube.Playback.Helpers
 {

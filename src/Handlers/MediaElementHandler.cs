@@ -8,17 +8,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using Windows.System.RemoteSystems;
-using Windows.UI.Notifications;
-using Windows.UI.StartScreen;
 using Windows.UI;
-using Windows.UI.ViewManagement;
 using Windows.UI.Xaml.Controls;
-using Windows.UI.Xaml.Media.Animation;
 using Windows.UI.Xaml.Media.Imaging;
-using Windows.UI.Xaml.Shapes;
 using Windows.UI.Xaml;
-using Windows.UI.Xaml.Documents;
 using Windows.Foundation;
 using Windows.Web.Http.Headers;
 using Windows.Web.Http;
@@ -27,20 +20,13 @@ using myTube.Playback.Helpers;
 using Windows.Media.Playback;
 using Windows.UI.Xaml.Media;
 using Windows.System;
-using Windows.Media.SpeechSynthesis;
 using Windows.Security.Cryptography;
 using System.Xml.Schema;
-using Windows.Graphics.Imaging;
-using Windows.Graphics.DirectX;
 using Windows.Storage.Streams;
-using Windows.Media.Captions;
 using Windows.Media.Core;
-using Windows.UI.Popups;
 using Windows.Devices.Enumeration;
 using Windows.Web;
-using Windows.Media.PlayTo;
 using Windows.Media;
-using Windows.Foundation.Collections;
 using Windows.Storage;
 using Windows.Networking.Connectivity;
 using System.Numerics;
@@ -75,12 +61,14 @@ namespace myTube.Playback.Handlers
         protected override void SetPlaybackRate(float rate)
         {
             // Only VideoElement is checked; AudioElement is expected to exist whenever
-            // VideoElement does. The sync timer may change the video rate again later.
+            // VideoElement does. The base stores the rate, which the sync timer corrects the
+            // video toward.
             if (VideoElement != null)
             {
                 VideoElement.PlaybackRate = rate;
                 AudioElement.PlaybackRate = rate;
             }
+            base.SetPlaybackRate(rate);
         }
 
         public override TimeSpan Duration

@@ -3,7 +3,6 @@ using Windows.Foundation;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.UI.Core;
-using Windows.UI.Xaml.Data;
 using Windows.UI.Xaml.Media;
 using Windows.Media;
 using Windows.Media.Core;

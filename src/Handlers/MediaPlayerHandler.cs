@@ -5,6 +5,7 @@ using System.Numerics;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
 using Windows.Foundation;
+using Windows.Media;
 using Windows.Media.Core;
 using Windows.Media.Playback;
 using Windows.Media.Streaming.Adaptive;
@@ -755,6 +756,61 @@ namespace myTube.Playback.Handlers
         }
         #endregion
 
+        /// <summary>
+        /// Creates the video player, the sync timers and the manifest provider, and a
+        /// MediaPlayerElement when UseMediaPlayerElement is set; otherwise the surface is drawn.
+        /// </summary>
+        protected override async Task<ApplyMediaElementsResult> ApplyMediaElementsOverride(VideoHandlerRegistration registration)
+        {
+            if (videoPlayer == null)
+            {
+                videoPlayer = new MediaPlayer();
+                videoPlayer.AutoPlay = false;
+                videoPlayer.AudioCategory = AudioCategory;
+                videoPlayer.MediaOpened += videoPlayer_MediaOpened;
+                videoPlayer.MediaFailed += videoPlayer_MediaFailed;
+                videoPlayer.MediaEnded += videoPlayer_MediaEnded;
+                videoPlayer.CurrentStateChanged += videoPlayer_CurrentStateChanged;
+                videoPlayer.SeekCompleted += videoPlayer_SeekCompleted;
+                timer = new System.Threading.Timer(audioTimerTick, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                syncEnforcerTimer = new System.Threading.Timer(audioSyncEnforcerTick, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                provider = new myTube.Playback.Helpers.DashManifestProvider();
+            }
+
+            if (UseMediaPlayerElement && mpe == null)
+            {
+                mpe = new MediaPlayerElement();
+                mpe.SetMediaPlayer(videoPlayer);
+            }
+
+            return new ApplyMediaElementsResult() { ContainerContent = mpe };
+        }
+
+        /// <summary>
+        /// Releases the players, timers, provider and surface created by ApplyMediaElementsOverride.
+        /// </summary>
+        protected override async Task DeregisterOverride()
+        {
+            DestroyMediaPlayerBrush();
+            timer?.Dispose();
+            syncEnforcerTimer?.Dispose();
+            provider?.Dispose();
+            if (videoPlayer != null)
+            {
+                videoPlayer.MediaOpened -= videoPlayer_MediaOpened;
+                videoPlayer.MediaFailed -= videoPlayer_MediaFailed;
+                videoPlayer.MediaEnded -= videoPlayer_MediaEnded;
+                videoPlayer.CurrentStateChanged -= videoPlayer_CurrentStateChanged;
+                videoPlayer.SeekCompleted -= videoPlayer_SeekCompleted;
+                videoPlayer.Dispose();
+            }
+            audioPlayer?.Dispose();
+            videoPlayer = audioPlayer = null;
+            timer = syncEnforcerTimer = null;
+            provider = null;
+            mpe = null;
+        }
+
         protected override void DestroyMediaPlayerBrushOverride()
         {
             lock (surfaceLock)
@@ -1079,9 +1135,9 @@ namespace myTube.Playback.Handlers
                           VideoUrlInfo u = info.GetVideoUrlInfo(qual, MediaLinkType.Adaptive);
                           if (u != null && !urls.Contains(u))
                           {
-                              // Only MP4 video-only streams go into the preloaded DASH manifest,
-                              // the same encoding that open() requires for the adaptive path.
-                              if (u.Encoding == MediaEncoding.Video0TrackMP4)
+                              // MP4 video-only streams and the audio stream (quality Audio) go into the
+                              // preloaded DASH manifest, so it has both picture and sound.
+                              if (u.Encoding == MediaEncoding.Video0TrackMP4 || u.Encoding == MediaEncoding.Audio)
                               {
                                   urls.Add(u);
                               }

@@ -36,6 +36,38 @@ namespace myTube.Playback.Handlers
 
         Windows.UI.Xaml.Controls.WebView WebView;
 
+        /// <summary>
+        /// Creates the WebView that hosts the player page and wires its events.
+        /// </summary>
+        protected override async Task<ApplyMediaElementsResult> ApplyMediaElementsOverride(VideoHandlerRegistration registration)
+        {
+            if (WebView == null)
+            {
+                WebView = new Windows.UI.Xaml.Controls.WebView();
+                WebView.ScriptNotify += WebView_ScriptNotify;
+                WebView.NavigationCompleted += WebView_NavigationCompleted;
+                WebView.NavigationFailed += WebView_NavigationFailed;
+                WebView.Loaded += WebView_Loaded;
+                WebView.GettingFocus += WebView_GettingFocus;
+            }
+
+            return new ApplyMediaElementsResult() { ContainerContent = WebView };
+        }
+
+        protected override async Task DeregisterOverride()
+        {
+            if (WebView != null)
+            {
+                WebView.ScriptNotify -= WebView_ScriptNotify;
+                WebView.NavigationCompleted -= WebView_NavigationCompleted;
+                WebView.NavigationFailed -= WebView_NavigationFailed;
+                WebView.Loaded -= WebView_Loaded;
+                WebView.GettingFocus -= WebView_GettingFocus;
+                WebView = null;
+            }
+            onVideoPage = false;
+        }
+
         TelvimexTube.YouTubeQuality attemptedQuality;
         TelvimexTube.YouTubeEntry attemptedEntry;
 
@@ -454,7 +486,6 @@ namespace myTube.Playback.Handlers
                     return "large";
                 case YouTubeQuality.Q720p:
                 case YouTubeQuality.Q720p60fps:
-                case YouTubeQuality.Q720p:
                     return "hd720";
                 case YouTubeQuality.Q1080p:
                 case YouTubeQuality.Q1080p60fps:

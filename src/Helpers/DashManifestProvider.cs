@@ -38,10 +38,19 @@ namespace myTube.Playback.Helpers
 
 		public async Task StartServer()
 		{
+			if (listener == null)
+			{
+				listener = new System.Net.HttpListener();
+				listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
+				listener.Start();
+				serve(listener);
+			}
 		}
 
 		public async Task StopServer()
 		{
+			listener?.Close();
+			listener = null;
 		}
 
 		public Task<AdaptiveMediaSource> GetAdaptiveMediaSource(YouTubeEntry entry, params VideoUrlInfo[] urls)
@@ -184,12 +193,11 @@ namespace myTube.Playback.Helpers
 				}
 
 				var encoding = ItagMap.GetEncoding(urlInfo);
-				// Only audio streams get a representation here. Other encodings add nothing, so a
-				// call with no audio urls produces a manifest whose single period has no
-				// adaptation sets.
-				if (encoding == MediaEncoding.Audio)
+				// Video-only and audio streams get a representation here, so the picture and its
+				// sound play together. Other encodings (muxed streams) add nothing.
+				if (encoding == MediaEncoding.Video0TrackMP4 || encoding == MediaEncoding.Audio)
 				{
-					// Audio streams with the same MIME type share one adaptation set, so the
+					// Streams with the same MIME type share one adaptation set, so the
 					// player can switch between their bitrates.
 					var adaptationSet = period.AdaptationSets.FirstOrDefault(a => a.MimeType == urlInfo.Mime) ??
 					    period.AdaptationSets.AddAndReturn(new DashAdaptationSet() { MimeType = urlInfo.Mime });
@@ -263,7 +271,7 @@ namespace myTube.Playback.Helpers
 
 								var segmentTimeline = representation.SegmentList.SegmentTimeline.AddAndReturn(new DashSegmentTimeline());
 
-								if (encoding == MediaEncoding.Audio)
+								if (encoding == MediaEncoding.Video0TrackMP4 || encoding == MediaEncoding.Audio)
 								{
 									var reader = new MediaBoxReader(segmentBufferArray);
 									var sidx = reader.ReadSIDX();

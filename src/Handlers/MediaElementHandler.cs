@@ -367,6 +367,7 @@ namespace myTube.Playback.Handlers
 
             if (AudioElement.HasMedia())
             {
+                AudioElement.Position = VideoElement.Position; // the seek above does not reach an audio element still opening
                 AudioElement.Play();
             }
 

@@ -24,6 +24,8 @@ namespace VideoServer
 
         public int Port { get; private set; }
         public string BaseUrl => "http://127.0.0.1:" + Port;
+        /// <summary>Path and query of every request, in arrival order (for tests).</summary>
+        public readonly System.Collections.Concurrent.ConcurrentQueue<string> Requests = new();
 
         public Server()
         {
@@ -88,6 +90,7 @@ namespace VideoServer
             {
                 var q = ctx.Request.QueryString;
                 var path = ctx.Request.Url.AbsolutePath;
+                Requests.Enqueue(ctx.Request.Url.PathAndQuery);
                 JsonNode v;
                 if (path == "/get_video_info")
                 {

@@ -88,7 +88,8 @@ namespace Windows.Web.Http
         }
         public HttpContentHeaderCollection Headers { get; } = new HttpContentHeaderCollection();
         public async Task<IBuffer> ReadAsBufferAsync() => (await inner.ReadAsByteArrayAsync()).AsBuffer();
-        public async Task<IInputStream> ReadAsInputStreamAsync() => (await inner.ReadAsStreamAsync()).AsInputStream();
+        /// <summary>Buffered, so the stream stays readable after the response is disposed (as the platform's does).</summary>
+        public async Task<IInputStream> ReadAsInputStreamAsync() => new global::System.IO.MemoryStream(await inner.ReadAsByteArrayAsync()).AsInputStream();
         public Task<string> ReadAsStringAsync() => inner.ReadAsStringAsync();
         public void Dispose() => inner.Dispose();
     }

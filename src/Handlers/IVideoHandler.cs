@@ -8,7 +8,6 @@ using TelvimexTube;
 using Windows.Foundation;
 using Windows.Media;
 using Windows.Storage;
-using Windows.Storage.Streams;
 using Windows.UI.Core;
 using Windows.UI.Xaml.Media;
 
@@ -215,14 +214,16 @@ namespace myTube.Playback.Handlers
         /// <summary>Loads the entry and starts it; the result is the quality that opened.</summary>
         protected abstract Task<YouTubeQuality> OpenVideoOverride(YouTubeEntry entry, YouTubeQuality quality, TimeSpan seekToOnOpen);
 
-        /// <summary>Changes the quality of the open media; null when nothing changed.</summary>
+        /// <summary>Changes the quality of the open media (with setAsRequested, also RequestedQuality); null when nothing changed.</summary>
         public async Task<YouTubeQuality?> ChangeQuality(YouTubeQuality quality, bool setAsRequested)
         {
-            if (setAsRequested)
-                RequestedQuality = quality;
             var result = await ChangeQualityOverride(quality);
             if (result != null)
+            {
+                if (setAsRequested)
+                    RequestedQuality = quality;
                 await ReportNewQuality(result.Value);
+            }
             return result;
         }
 
@@ -314,10 +315,13 @@ namespace myTube.Playback.Handlers
 
         protected abstract Task<ApplyMediaElementsResult> ApplyMediaElementsOverride(VideoHandlerRegistration registration);
 
-        /// <summary>Closes the media (its state becomes Closed) and releases the handler's elements.</summary>
+        /// <summary>Closes the media (its state becomes Closed), lets go of the transport controls and releases the handler's elements.</summary>
         public async Task Deregister()
         {
             State = VideoHandlerState.Closed;
+            if (transportControls != null)
+                transportControls.ButtonPressed -= TransportControls_ButtonPressed;
+            transportControls = null;
             await DeregisterOverride();
         }
 
@@ -340,9 +344,6 @@ namespace myTube.Playback.Handlers
 
         protected void UpdateThumbnail(StorageFile file, Stretch stretch) =>
             ThumbnailChanged?.Invoke(this, new MediaThumbnailChanged { File = file, StretchMode = stretch });
-
-        protected void UpdateThumbnail(IRandomAccessStream stream, Stretch stretch) =>
-            ThumbnailChanged?.Invoke(this, new MediaThumbnailChanged { Stream = stream, StretchMode = stretch });
 
         /// <summary>Shows the thumbnail of the latest opened entry at the given quality.</summary>
         protected void UpdateThumbnail(ThumbnailQuality quality) =>

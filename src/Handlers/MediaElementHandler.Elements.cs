@@ -9,8 +9,8 @@ namespace myTube.Playback.Handlers
     public partial class MediaElementHandler
     {
         /// <summary>
-        /// Creates the video and audio elements in one grid, wires their events and the audio
-        /// timer, and creates the manifest provider.
+        /// Creates the video and audio elements in one grid and the manifest provider once, and
+        /// wires the elements' events and the audio timer.
         /// </summary>
         protected override async Task<ApplyMediaElementsResult> ApplyMediaElementsOverride(VideoHandlerRegistration registration)
         {
@@ -18,6 +18,38 @@ namespace myTube.Playback.Handlers
             {
                 VideoElement = new MediaElement();
                 AudioElement = new MediaElement();
+                containerGrid = new Grid();
+                containerGrid.Children.Add(VideoElement);
+                containerGrid.Children.Add(AudioElement);
+                audioTimer.Interval = AudioCheckInterval;
+                provider = new DashManifestProvider();
+            }
+            setElementEvents(false);
+            setElementEvents(true);
+
+            return new ApplyMediaElementsResult() { ContainerContent = containerGrid };
+        }
+
+        /// <summary>
+        /// Unwires and closes the elements, stops the audio timer and releases the adaptive source and
+        /// any casting connection. The elements stay for callbacks still under way and a later registration.
+        /// </summary>
+        protected override async Task DeregisterOverride()
+        {
+            audioTimer.Stop();
+            destroyCastingConnection();
+            if (containerGrid != null)
+            {
+                setElementEvents(false);
+                VideoElement.Source = AudioElement.Source = null;
+                provider.RegisterAdaptiveMediaSource(null);
+            }
+        }
+
+        private void setElementEvents(bool add)
+        {
+            if (add)
+            {
                 VideoElement.MediaOpened += VideoElement_MediaOpened;
                 VideoElement.MediaFailed += VideoElement_MediaFailed;
                 VideoElement.MediaEnded += VideoElement_MediaEnded;
@@ -26,26 +58,9 @@ namespace myTube.Playback.Handlers
                 AudioElement.MediaOpened += AudioElement_MediaOpened;
                 AudioElement.MediaFailed += AudioElement_MediaFailed;
                 AudioElement.CurrentStateChanged += AudioElement_CurrentStateChanged;
-                containerGrid = new Grid();
-                containerGrid.Children.Add(VideoElement);
-                containerGrid.Children.Add(AudioElement);
-                audioTimer.Interval = AudioCheckInterval;
                 audioTimer.Tick += AudioTimer_Tick;
-                provider = new DashManifestProvider();
             }
-
-            return new ApplyMediaElementsResult() { ContainerContent = containerGrid };
-        }
-
-        /// <summary>
-        /// Stops playback and releases the elements, the timer, the provider and any casting connection.
-        /// </summary>
-        protected override async Task DeregisterOverride()
-        {
-            audioTimer.Stop();
-            audioTimer.Tick -= AudioTimer_Tick;
-            destroyCastingConnection();
-            if (containerGrid != null)
+            else
             {
                 VideoElement.MediaOpened -= VideoElement_MediaOpened;
                 VideoElement.MediaFailed -= VideoElement_MediaFailed;
@@ -55,13 +70,8 @@ namespace myTube.Playback.Handlers
                 AudioElement.MediaOpened -= AudioElement_MediaOpened;
                 AudioElement.MediaFailed -= AudioElement_MediaFailed;
                 AudioElement.CurrentStateChanged -= AudioElement_CurrentStateChanged;
-                VideoElement.Source = AudioElement.Source = null;
-                containerGrid.Children.Clear();
-                provider.Dispose();
+                audioTimer.Tick -= AudioTimer_Tick;
             }
-            VideoElement = AudioElement = null;
-            containerGrid = null;
-            provider = null;
         }
 
         /// <summary>

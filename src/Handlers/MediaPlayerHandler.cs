@@ -660,6 +660,7 @@ namespace myTube.Playback.Handlers
                 // does not begin with the video ahead.
                 await Telvimex.Extensions.Media.WaitForOpened(audioPlayer);
                 audioPlayer.Play();
+                syncEnforcerTimer.Change(AudioSynchEnforcementInterval, AudioSynchEnforcementInterval);
             }
             else
             {
@@ -757,8 +758,9 @@ namespace myTube.Playback.Handlers
         #endregion
 
         /// <summary>
-        /// Creates the video player, the sync timers and the manifest provider, and a
-        /// MediaPlayerElement when UseMediaPlayerElement is set; otherwise the surface is drawn.
+        /// Creates the video player, the sync timers and the manifest provider once and wires the
+        /// player's events, and a MediaPlayerElement when UseMediaPlayerElement is set; otherwise
+        /// the surface is drawn.
         /// </summary>
         protected override async Task<ApplyMediaElementsResult> ApplyMediaElementsOverride(VideoHandlerRegistration registration)
         {
@@ -767,15 +769,12 @@ namespace myTube.Playback.Handlers
                 videoPlayer = new MediaPlayer();
                 videoPlayer.AutoPlay = false;
                 videoPlayer.AudioCategory = AudioCategory;
-                videoPlayer.MediaOpened += videoPlayer_MediaOpened;
-                videoPlayer.MediaFailed += videoPlayer_MediaFailed;
-                videoPlayer.MediaEnded += videoPlayer_MediaEnded;
-                videoPlayer.CurrentStateChanged += videoPlayer_CurrentStateChanged;
-                videoPlayer.SeekCompleted += videoPlayer_SeekCompleted;
                 timer = new System.Threading.Timer(audioTimerTick, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
                 syncEnforcerTimer = new System.Threading.Timer(audioSyncEnforcerTick, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
                 provider = new myTube.Playback.Helpers.DashManifestProvider();
             }
+            setVideoPlayerEvents(false);
+            setVideoPlayerEvents(true);
 
             if (UseMediaPlayerElement && mpe == null)
             {
@@ -787,28 +786,43 @@ namespace myTube.Playback.Handlers
         }
 
         /// <summary>
-        /// Releases the players, timers, provider and surface created by ApplyMediaElementsOverride.
+        /// Unwires and closes the players, stops the timers and releases the adaptive source, the
+        /// element and the surface. The players stay for callbacks still under way and a later registration.
         /// </summary>
         protected override async Task DeregisterOverride()
         {
-            DestroyMediaPlayerBrush();
-            timer?.Dispose();
-            syncEnforcerTimer?.Dispose();
-            provider?.Dispose();
             if (videoPlayer != null)
+            {
+                setVideoPlayerEvents(false);
+                videoPlayer.SetUriSource(null);
+                audioPlayer?.SetUriSource(null);
+                audio = false;
+                timer.Change(-1, -1);
+                syncEnforcerTimer.Change(-1, -1);
+                provider.RegisterAdaptiveMediaSource(null);
+            }
+            DestroyMediaPlayerBrush();
+            mpe = null;
+        }
+
+        void setVideoPlayerEvents(bool add)
+        {
+            if (add)
+            {
+                videoPlayer.MediaOpened += videoPlayer_MediaOpened;
+                videoPlayer.MediaFailed += videoPlayer_MediaFailed;
+                videoPlayer.MediaEnded += videoPlayer_MediaEnded;
+                videoPlayer.CurrentStateChanged += videoPlayer_CurrentStateChanged;
+                videoPlayer.SeekCompleted += videoPlayer_SeekCompleted;
+            }
+            else
             {
                 videoPlayer.MediaOpened -= videoPlayer_MediaOpened;
                 videoPlayer.MediaFailed -= videoPlayer_MediaFailed;
                 videoPlayer.MediaEnded -= videoPlayer_MediaEnded;
                 videoPlayer.CurrentStateChanged -= videoPlayer_CurrentStateChanged;
                 videoPlayer.SeekCompleted -= videoPlayer_SeekCompleted;
-                videoPlayer.Dispose();
             }
-            audioPlayer?.Dispose();
-            videoPlayer = audioPlayer = null;
-            timer = syncEnforcerTimer = null;
-            provider = null;
-            mpe = null;
         }
 
         protected override void DestroyMediaPlayerBrushOverride()

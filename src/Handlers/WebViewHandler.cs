@@ -37,35 +37,50 @@ namespace myTube.Playback.Handlers
         Windows.UI.Xaml.Controls.WebView WebView;
 
         /// <summary>
-        /// Creates the WebView that hosts the player page and wires its events.
+        /// Creates the WebView that hosts the player page once and wires its events.
         /// </summary>
         protected override async Task<ApplyMediaElementsResult> ApplyMediaElementsOverride(VideoHandlerRegistration registration)
         {
             if (WebView == null)
             {
                 WebView = new Windows.UI.Xaml.Controls.WebView();
+            }
+            setWebViewEvents(false);
+            setWebViewEvents(true);
+
+            return new ApplyMediaElementsResult() { ContainerContent = WebView };
+        }
+
+        /// <summary>
+        /// Unwires the WebView; it stays for script calls still under way and a later registration.
+        /// </summary>
+        protected override async Task DeregisterOverride()
+        {
+            if (WebView != null)
+            {
+                setWebViewEvents(false);
+            }
+            onVideoPage = false;
+        }
+
+        void setWebViewEvents(bool add)
+        {
+            if (add)
+            {
                 WebView.ScriptNotify += WebView_ScriptNotify;
                 WebView.NavigationCompleted += WebView_NavigationCompleted;
                 WebView.NavigationFailed += WebView_NavigationFailed;
                 WebView.Loaded += WebView_Loaded;
                 WebView.GettingFocus += WebView_GettingFocus;
             }
-
-            return new ApplyMediaElementsResult() { ContainerContent = WebView };
-        }
-
-        protected override async Task DeregisterOverride()
-        {
-            if (WebView != null)
+            else
             {
                 WebView.ScriptNotify -= WebView_ScriptNotify;
                 WebView.NavigationCompleted -= WebView_NavigationCompleted;
                 WebView.NavigationFailed -= WebView_NavigationFailed;
                 WebView.Loaded -= WebView_Loaded;
                 WebView.GettingFocus -= WebView_GettingFocus;
-                WebView = null;
             }
-            onVideoPage = false;
         }
 
         TelvimexTube.YouTubeQuality attemptedQuality;

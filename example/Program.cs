@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using myTube.Playback.Handlers;
-using Telvimex.Media.Core;
 using TelvimexTube;
 using Windows.Foundation;
 using Windows.Storage;

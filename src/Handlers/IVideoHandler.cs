@@ -88,7 +88,6 @@ namespace myTube.Playback.Handlers
         /// <summary>True while the state is Opening, Loading, Playing or Paused.</summary>
         public bool MediaRunning { get; private set; }
 
-        /// <summary>The handler's state; setting it raises StateChanged and updates MediaRunning.</summary>
         public VideoHandlerState State
         {
             get => state;
@@ -131,7 +130,6 @@ namespace myTube.Playback.Handlers
             }
         }
 
-        /// <summary>The user's playback rate; setting it calls SetPlaybackRate.</summary>
         public double PlaybackRate
         {
             get => playbackRate;
@@ -230,7 +228,6 @@ namespace myTube.Playback.Handlers
         /// <summary>Changes the quality; returns the new one, or null when nothing changed.</summary>
         protected abstract Task<YouTubeQuality?> ChangeQualityOverride(YouTubeQuality quality);
 
-        /// <summary>Sets CurrentQuality and raises QualityChanged.</summary>
         protected async Task ReportNewQuality(YouTubeQuality quality)
         {
             CurrentQuality = quality;
@@ -261,7 +258,6 @@ namespace myTube.Playback.Handlers
             return Task.CompletedTask;
         }
 
-        /// <summary>Moves ten seconds forward or back, within the media.</summary>
         public void RequestStepForwardBackward(VideoStepDirection direction)
         {
             seekWithin(Position + TimeSpan.FromSeconds(direction == VideoStepDirection.FastForward ? 10 : -10));
@@ -297,7 +293,6 @@ namespace myTube.Playback.Handlers
         {
         }
 
-        /// <summary>Raises MediaEnded, then stops the media when StopOnMediaEnded.</summary>
         protected async Task ReportMediaEnded()
         {
             Helper.Write(Tag, "Media ended");
@@ -306,7 +301,6 @@ namespace myTube.Playback.Handlers
                 await Stop();
         }
 
-        /// <summary>Takes the container's dispatcher and creates the handler's elements.</summary>
         public async Task<ApplyMediaElementsResult> ApplyMediaElements(VideoHandlerRegistration registration)
         {
             Dispatcher = registration.Dispatcher;
@@ -315,7 +309,6 @@ namespace myTube.Playback.Handlers
 
         protected abstract Task<ApplyMediaElementsResult> ApplyMediaElementsOverride(VideoHandlerRegistration registration);
 
-        /// <summary>Closes the media (its state becomes Closed), lets go of the transport controls and releases the handler's elements.</summary>
         public async Task Deregister()
         {
             State = VideoHandlerState.Closed;
@@ -495,7 +488,6 @@ namespace myTube.Playback.Handlers
             }
         }
 
-        /// <summary>Drops the preloads that have expired.</summary>
         public void ClearExpiredPreloadedVideos()
         {
             lock (preloads)
@@ -554,7 +546,6 @@ namespace myTube.Playback.Handlers
 
         protected virtual Task FindCastingDevicesOverride() => Task.CompletedTask;
 
-        /// <summary>Adds a found device, unless one with its Id is known.</summary>
         protected void AddCastingDevice(VideoCastingDevice device)
         {
             lock (castingDevices)

@@ -1,6 +1,4 @@
-using System;
 using System.Threading.Tasks;
-using Windows.Media.Casting;
 using Windows.UI.Xaml.Controls;
 using myTube.Playback.Helpers;
 
@@ -8,10 +6,6 @@ namespace myTube.Playback.Handlers
 {
     public partial class MediaElementHandler
     {
-        /// <summary>
-        /// Creates the video and audio elements in one grid and the manifest provider once, and
-        /// wires the elements' events and the audio timer.
-        /// </summary>
         protected override async Task<ApplyMediaElementsResult> ApplyMediaElementsOverride(VideoHandlerRegistration registration)
         {
             if (containerGrid == null)
@@ -74,9 +68,6 @@ namespace myTube.Playback.Handlers
             }
         }
 
-        /// <summary>
-        /// Unsubscribes, closes and forgets the casting connection and its device.
-        /// </summary>
         private void destroyCastingConnection()
         {
             if (castingConnection != null)

@@ -9,7 +9,7 @@ namespace TelvimexTube
     {
         readonly OrderedDictionary<string, string> query = new OrderedDictionary<string, string>();
 
-        public string BaseAddress { get; set; }
+        public string BaseAddress { get; }
 
         public URLConstructor(string url)
         {

@@ -23,11 +23,10 @@ namespace TelvimexTube
     public interface ICaptionsDeclaration
     {
         string LanguageCode { get; }
-        string Name { get; }
         Uri Url { get; }
     }
 
-    public record CaptionsDeclaration(string LanguageCode, string Name, Uri Url) : ICaptionsDeclaration;
+    public record CaptionsDeclaration(string LanguageCode, Uri Url) : ICaptionsDeclaration;
 
     /// <summary>An inclusive byte range.</summary>
     public readonly record struct UrlRange(ulong Start, ulong End)

@@ -22,8 +22,8 @@ namespace VideoServer
         readonly Dictionary<string, JsonNode> videos = new Dictionary<string, JsonNode>();
         HttpListener listener;
 
-        public int Port { get; private set; }
-        public string BaseUrl => "http://127.0.0.1:" + Port;
+        int Port { get; set; }
+        string BaseUrl => "http://127.0.0.1:" + Port;
         /// <summary>Path and query of every request, in arrival order (for tests).</summary>
         public readonly System.Collections.Concurrent.ConcurrentQueue<string> Requests = new();
 
@@ -294,10 +294,6 @@ namespace VideoServer
             res.ContentType = (string)f["mime"];
             res.AddHeader("Accept-Ranges", "bytes");
             res.ContentLength64 = end - start + 1;
-            if (req.HttpMethod == "HEAD")
-            {
-                return;
-            }
             var sidx = Muxed(f) ? new byte[0] : Sidx(v, f);
             var buf = new byte[65536];
             for (var pos = start; pos <= end;)

@@ -79,6 +79,6 @@
         }, 10);
     }
 
-    window.YT = { Player: Player, PlayerState: { UNSTARTED: -1, ENDED: 0, PLAYING: 1, BUFFERING: 2, PAUSED: 3, CUED: 5 } };
+    window.YT = { Player: Player };
     setTimeout(function () { if (window.onYouTubeIframeAPIReady) window.onYouTubeIframeAPIReady(); }, 0);
 })();

@@ -16,8 +16,6 @@ using Windows.Storage.Streams;
 namespace Windows.Media.Streaming.Adaptive
 {
     public enum AdaptiveMediaSourceCreationStatus { Success, ManifestParseFailure, UnsupportedManifestContentType }
-    public enum AdaptiveMediaSourceResourceType { Manifest, InitializationSegment, MediaSegment }
-    public enum AdaptiveMediaSourceDiagnosticType { ResourceNotFound }
 
     public class AdaptiveMediaSourceCreationResult
     {
@@ -30,7 +28,6 @@ namespace Windows.Media.Streaming.Adaptive
     {
         public Uri ResourceUri { get; set; }
         public IInputStream InputStream { get; set; }
-        public IBuffer Buffer { get; set; }
         public string ContentType { get; set; }
         public ulong? ResourceByteRangeOffset { get; set; }
         public ulong? ResourceByteRangeLength { get; set; }
@@ -41,7 +38,6 @@ namespace Windows.Media.Streaming.Adaptive
         readonly TaskCompletionSource<bool> done = new(TaskCreationOptions.RunContinuationsAsynchronously);
         int pending = 1;
         public Uri ResourceUri { get; internal set; }
-        public AdaptiveMediaSourceResourceType ResourceType { get; internal set; }
         public ulong? ResourceByteRangeOffset { get; internal set; }
         public ulong? ResourceByteRangeLength { get; internal set; }
         public AdaptiveMediaSourceDownloadResult Result { get; } = new();
@@ -60,28 +56,14 @@ namespace Windows.Media.Streaming.Adaptive
         }
     }
 
-    public class AdaptiveMediaSourceDownloadCompletedEventArgs
-    {
-        public Uri ResourceUri { get; internal set; }
-        public AdaptiveMediaSourceResourceType ResourceType { get; internal set; }
-    }
-
-    public class AdaptiveMediaSourceDownloadFailedEventArgs
-    {
-        public Uri ResourceUri { get; internal set; }
-        public Exception ExtendedError { get; internal set; }
-    }
-
-    public class AdaptiveMediaSourceDiagnosticAvailableEventArgs
-    {
-        public AdaptiveMediaSourceDiagnosticType DiagnosticType => AdaptiveMediaSourceDiagnosticType.ResourceNotFound;
-        public Uri ResourceUri { get; internal set; }
-    }
+    public class AdaptiveMediaSourceDownloadCompletedEventArgs { }
+    public class AdaptiveMediaSourceDownloadFailedEventArgs { }
+    public class AdaptiveMediaSourceDiagnosticAvailableEventArgs { }
 
     public class AdaptiveMediaSourceDiagnostics
     {
         public event TypedEventHandler<AdaptiveMediaSourceDiagnostics, AdaptiveMediaSourceDiagnosticAvailableEventArgs> DiagnosticAvailable;
-        internal void Raise(Uri uri) => DiagnosticAvailable?.Invoke(this, new() { ResourceUri = uri });
+        internal void Raise() => DiagnosticAvailable?.Invoke(this, new());
     }
 
     public class AdaptiveMediaSource
@@ -167,20 +149,20 @@ namespace Windows.Media.Streaming.Adaptive
                 if (r.Width > 0)
                     (width, height) = (r.Width, r.Height);
                 if (r.Init != null)
-                    bytes += await Download(r.Url, r.Init, AdaptiveMediaSourceResourceType.InitializationSegment);
+                    bytes += await Download(r.Url, r.Init);
                 if (r.First != null)
-                    bytes += await Download(r.Url, r.First, AdaptiveMediaSourceResourceType.MediaSegment);
+                    bytes += await Download(r.Url, r.First);
             }
             CurrentPlaybackBitrate = rate;
             InboundBitsPerSecond = (ulong)(bytes * 8 / Math.Max(clock.Elapsed.TotalSeconds, 0.001));
             return (duration, width, height);
         }
 
-        async Task<ulong> Download(Uri uri, ulong[] range, AdaptiveMediaSourceResourceType type)
+        async Task<ulong> Download(Uri uri, ulong[] range)
         {
             try
             {
-                var args = new AdaptiveMediaSourceDownloadRequestedEventArgs { ResourceUri = uri, ResourceType = type, ResourceByteRangeOffset = range[0], ResourceByteRangeLength = range[1] };
+                var args = new AdaptiveMediaSourceDownloadRequestedEventArgs { ResourceUri = uri, ResourceByteRangeOffset = range[0], ResourceByteRangeLength = range[1] };
                 DownloadRequested?.Invoke(this, args);
                 await args.Release();
                 var result = args.Result;
@@ -193,15 +175,15 @@ namespace Windows.Media.Streaming.Adaptive
                         data = m.ToArray();
                     }
                 else
-                    data = result.Buffer?.ToArray() ?? await MediaEngine.Fetch(result.ResourceUri ?? uri,
+                    data = await MediaEngine.Fetch(result.ResourceUri ?? uri,
                         result.ResourceByteRangeOffset ?? range[0], result.ResourceByteRangeLength ?? range[1]);
-                DownloadCompleted?.Invoke(this, new() { ResourceUri = uri, ResourceType = type });
+                DownloadCompleted?.Invoke(this, new());
                 return (ulong)data.Length;
             }
-            catch (Exception e)
+            catch
             {
-                DownloadFailed?.Invoke(this, new() { ResourceUri = uri, ExtendedError = e });
-                Diagnostics.Raise(uri);
+                DownloadFailed?.Invoke(this, new());
+                Diagnostics.Raise();
                 throw;
             }
         }

@@ -4,31 +4,26 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Windows.Devices.Enumeration;
 using Windows.Foundation;
 using Windows.Media.Casting;
 
 namespace Windows.Devices.Enumeration
 {
-    public enum DeviceWatcherStatus { Created, Started, EnumerationCompleted, Stopping, Stopped, Aborted }
+    public enum DeviceWatcherStatus { Created, Started, EnumerationCompleted, Stopping, Stopped }
 
     public partial class DeviceInformation(string id, string name)
     {
         public string Id { get; } = id;
         public string Name { get; } = name;
 
-        public static DeviceWatcher CreateWatcher(string aqsFilter) => new DeviceWatcher(aqsFilter);
+        public static DeviceWatcher CreateWatcher(string aqsFilter) => new DeviceWatcher();
     }
 
-    public partial class DeviceInformationUpdate(string id)
-    {
-        public string Id { get; } = id;
-    }
+    public partial class DeviceInformationUpdate { }
 
     public partial class DeviceWatcher
     {
-        readonly string filter;
-        internal DeviceWatcher(string filter) { this.filter = filter; }
+        internal DeviceWatcher() { }
         public DeviceWatcherStatus Status { get; private set; }
         public event TypedEventHandler<DeviceWatcher, DeviceInformation> Added;
         public event TypedEventHandler<DeviceWatcher, DeviceInformationUpdate> Removed;
@@ -41,7 +36,7 @@ namespace Windows.Devices.Enumeration
             Status = DeviceWatcherStatus.Started;
             Task.Run(() =>
             {
-                foreach (var d in CastingDevice.Matching(filter))
+                foreach (var d in CastingDevice.Matching())
                     Added?.Invoke(this, new DeviceInformation(d.Id, d.FriendlyName));
                 if (Status == DeviceWatcherStatus.Started)
                 {
@@ -57,20 +52,13 @@ namespace Windows.Devices.Enumeration
 
 namespace Windows.Media.Casting
 {
-    [Flags]
-    public enum CastingPlaybackTypes { None = 0, Audio = 1, Video = 2, Picture = 4 }
+    public enum CastingPlaybackTypes { Video = 2 }
 
-    public enum CastingConnectionState { Disconnected, Connected, Rendering, Disconnecting, Connecting }
+    public enum CastingConnectionState { Disconnected, Connected, Connecting }
 
-    public enum CastingConnectionErrorStatus
-    {
-        Succeeded, DeviceDidNotRespond, DeviceError, DeviceLocked, ProtectedPlaybackFailed, InvalidCastingSource, Unknown
-    }
+    public enum CastingConnectionErrorStatus { Succeeded, DeviceError, InvalidCastingSource, Unknown }
 
-    public partial class CastingSource(object target)
-    {
-        internal object Target { get; } = target;
-    }
+    public partial class CastingSource { }
 
     public partial class CastingConnectionErrorOccurredEventArgs(CastingConnectionErrorStatus errorStatus, string message)
     {
@@ -80,7 +68,6 @@ namespace Windows.Media.Casting
 
     public partial class CastingDevice
     {
-        const string SelectorPrefix = "System.Devices.CastingDevice:CastingPlaybackTypes=";
         static readonly ConcurrentDictionary<string, CastingDevice> devices = new ConcurrentDictionary<string, CastingDevice>();
 
         CastingDevice(string id, string friendlyName) { Id = id; FriendlyName = friendlyName; }
@@ -90,10 +77,9 @@ namespace Windows.Media.Casting
 
         public static CastingDevice AddHostDevice(string id, string friendlyName) => devices[id] = new CastingDevice(id, friendlyName);
 
-        public static string GetDeviceSelector(CastingPlaybackTypes type) => SelectorPrefix + (int)type;
+        public static string GetDeviceSelector(CastingPlaybackTypes type) => "System.Devices.CastingDevice:CastingPlaybackTypes=" + (int)type;
 
-        internal static List<CastingDevice> Matching(string selector) => selector.StartsWith(SelectorPrefix) && selector != SelectorPrefix + 0
-            ? devices.Values.OrderBy(d => d.Id, StringComparer.Ordinal).ToList() : new List<CastingDevice>();
+        internal static List<CastingDevice> Matching() => devices.Values.OrderBy(d => d.Id, StringComparer.Ordinal).ToList();
 
         public static Task<CastingDevice> FromIdAsync(string value) => Task.FromResult(devices.TryGetValue(value, out var d) ? d : null);
 
@@ -141,15 +127,9 @@ namespace Windows.Media.Casting
             return CastingConnectionErrorStatus.Succeeded;
         }
 
-        public async Task<CastingConnectionErrorStatus> DisconnectAsync()
-        {
-            SetState(CastingConnectionState.Disconnected);
-            return CastingConnectionErrorStatus.Succeeded;
-        }
-
         public void Dispose()
         {
-            DisconnectAsync();
+            SetState(CastingConnectionState.Disconnected);
             disposed = true;
         }
     }

@@ -5,7 +5,7 @@ using System.Numerics;
 
 namespace Windows.UI.Composition
 {
-    public enum CompositionStretch { None, Fill, Uniform, UniformToFill }
+    public enum CompositionStretch { Fill, Uniform, UniformToFill }
 
     public interface ICompositionSurface { }
 
@@ -46,7 +46,7 @@ namespace Windows.UI.Composition
 
     public partial class CompositionSurfaceBrush : CompositionBrush
     {
-        public CompositionStretch Stretch { get; set; } = CompositionStretch.Fill;
+        public CompositionStretch Stretch { get; set; }
         public ICompositionSurface Surface { get; set; }
     }
 
@@ -59,9 +59,8 @@ namespace Windows.UI.Composition
 
     public partial class KeyFrameAnimation : CompositionAnimation
     {
-        internal readonly SortedList<float, string> KeyFrames = new SortedList<float, string>();
         public TimeSpan Duration { get; set; } = TimeSpan.FromSeconds(1);
-        public void InsertExpressionKeyFrame(float normalizedProgressKey, string value) => KeyFrames[normalizedProgressKey] = value;
+        public void InsertExpressionKeyFrame(float normalizedProgressKey, string value) { }
     }
 
     public partial class ScalarKeyFrameAnimation : KeyFrameAnimation { }

@@ -8,13 +8,6 @@ namespace Windows.Foundation
 {
     public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
 
-    public partial struct Point
-    {
-        public double X { get; set; }
-        public double Y { get; set; }
-        public Point(double x, double y) { X = x; Y = y; }
-    }
-
     public partial struct Size
     {
         public double Width { get; set; }
@@ -28,11 +21,9 @@ namespace Windows.Foundation
 
     public partial struct Rect
     {
-        public double X { get; set; }
-        public double Y { get; set; }
-        public double Width { get; set; }
-        public double Height { get; set; }
-        public Rect(double x, double y, double width, double height) { X = x; Y = y; Width = width; Height = height; }
+        public double Width { get; }
+        public double Height { get; }
+        public Rect(double x, double y, double width, double height) { Width = width; Height = height; }
     }
 
     public delegate void DeferralCompletedHandler();
@@ -49,7 +40,7 @@ namespace Windows.UI.Core
 {
     public delegate void DispatchedHandler();
 
-    public enum CoreDispatcherPriority { Idle = -2, Low = -1, Normal = 0, High = 1 }
+    public enum CoreDispatcherPriority { Low = -1, Normal = 0, High = 1 }
 
     public partial class CoreDispatcher
     {

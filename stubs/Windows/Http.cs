@@ -32,31 +32,25 @@ namespace Windows.Web.Http
             throw new HttpRequestException("No route to " + uri.Host + " (not mapped, not loopback)");
         }
 
-        internal static async Task<Tuple<byte[], string>> GetBytesAsync(Uri uri)
+        internal static async Task<byte[]> GetBytesAsync(Uri uri)
         {
-            using (var client = new HttpClient())
-            using (var response = await client.GetAsync(uri))
+            using (var response = await new HttpBaseProtocolFilter().SendAsync(new HttpRequestMessage(HttpMethod.Get, uri), HttpCompletionOption.ResponseContentRead))
             {
                 response.EnsureSuccessStatusCode();
-                return Tuple.Create((await response.Content.ReadAsBufferAsync()).ToArray(), response.Content.Headers.ContentType?.MediaType);
+                return (await response.Content.ReadAsBufferAsync()).ToArray();
             }
         }
     }
 
     public enum HttpCompletionOption { ResponseContentRead, ResponseHeadersRead }
 
-    public enum HttpStatusCode
-    {
-        None = 0, Ok = 200, PartialContent = 206, MovedPermanently = 301, Found = 302, BadRequest = 400, Forbidden = 403,
-        NotFound = 404, RequestedRangeNotSatisfiable = 416, InternalServerError = 500,
-    }
+    public enum HttpStatusCode { Found = 302 }
 
     public sealed partial class HttpMethod
     {
         public HttpMethod(string method) { Method = method; }
         public string Method { get; }
         public static HttpMethod Get { get; } = new HttpMethod("GET");
-        public static HttpMethod Post { get; } = new HttpMethod("POST");
     }
 
     public partial class HttpRequestMessage : IDisposable
@@ -119,7 +113,6 @@ namespace Windows.Web.Http
     public partial class HttpClient : IDisposable
     {
         readonly IHttpFilter filter;
-        public HttpClient() : this(new HttpBaseProtocolFilter()) { }
         public HttpClient(IHttpFilter filter) { this.filter = filter; }
         public HttpRequestHeaderCollection DefaultRequestHeaders { get; } = new HttpRequestHeaderCollection();
 
@@ -130,21 +123,7 @@ namespace Windows.Web.Http
             foreach (var h in DefaultRequestHeaders)
                 if (!request.Headers.ContainsKey(h.Key))
                     request.Headers.TryAppendWithoutValidation(h.Key, h.Value);
-            return filter is HttpBaseProtocolFilter b ? b.SendAsync(request, completionOption) : filter.SendRequestAsync(request);
-        }
-
-        public Task<HttpResponseMessage> GetAsync(Uri uri) => SendRequestAsync(new HttpRequestMessage(HttpMethod.Get, uri));
-
-        public async Task<string> GetStringAsync(Uri uri)
-        {
-            using (var r = await GetAsync(uri))
-                return await r.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
-        }
-
-        public async Task<IBuffer> GetBufferAsync(Uri uri)
-        {
-            using (var r = await GetAsync(uri))
-                return await r.EnsureSuccessStatusCode().Content.ReadAsBufferAsync();
+            return ((HttpBaseProtocolFilter)filter).SendAsync(request, completionOption);
         }
 
         public void Dispose() => filter.Dispose();
@@ -153,33 +132,16 @@ namespace Windows.Web.Http
 
 namespace Windows.Web.Http.Filters
 {
-    public interface IHttpFilter : IDisposable
-    {
-        Task<HttpResponseMessage> SendRequestAsync(HttpRequestMessage request);
-    }
+    public interface IHttpFilter : IDisposable { }
 
     public partial class HttpBaseProtocolFilter : IHttpFilter
     {
-        public bool AllowAutoRedirect { get; set; } = true;
-
-        public Task<HttpResponseMessage> SendRequestAsync(HttpRequestMessage request) => SendAsync(request, HttpCompletionOption.ResponseContentRead);
-
         internal async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, HttpCompletionOption option)
         {
-            var uri = request.RequestUri;
-            for (int hops = 0; ; hops++)
-            {
-                var message = new Net.HttpRequestMessage(new Net.HttpMethod(request.Method.Method), HostMap.Resolve(uri));
-                foreach (var h in request.Headers)
-                    message.Headers.TryAddWithoutValidation(h.Key, h.Value);
-                var response = await HostMap.Client.SendAsync(message, (Net.HttpCompletionOption)option);
-                var code = (int)response.StatusCode;
-                var location = response.Headers.Location;
-                if (!AllowAutoRedirect || location == null || code < 301 || code > 308 || code == 304 || hops == 10)
-                    return new HttpResponseMessage(response);
-                response.Dispose();
-                uri = new Uri(uri, location);
-            }
+            var message = new Net.HttpRequestMessage(new Net.HttpMethod(request.Method.Method), HostMap.Resolve(request.RequestUri));
+            foreach (var h in request.Headers)
+                message.Headers.TryAddWithoutValidation(h.Key, h.Value);
+            return new HttpResponseMessage(await HostMap.Client.SendAsync(message, (Net.HttpCompletionOption)option));
         }
 
         public void Dispose() { }
@@ -192,14 +154,14 @@ namespace Windows.Web.Http.Headers
     {
         public HttpCookiePairHeaderValue(string name, string value) { Name = name; Value = value; }
         public string Name { get; }
-        public string Value { get; set; }
+        public string Value { get; }
         public override string ToString() => Name + "=" + Value;
     }
 
     public partial class HttpMediaTypeHeaderValue
     {
         public HttpMediaTypeHeaderValue(string mediaType) { MediaType = mediaType; }
-        public string MediaType { get; set; }
+        public string MediaType { get; }
     }
 
     public partial class HttpContentHeaderCollection
@@ -221,12 +183,6 @@ namespace Windows.Web.Http.Headers
         readonly Dictionary<string, string> map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public List<HttpCookiePairHeaderValue> Cookie { get; } = new List<HttpCookiePairHeaderValue>();
         public HttpProductInfoHeaderValueCollection UserAgent { get; } = new HttpProductInfoHeaderValueCollection();
-
-        public string this[string name]
-        {
-            get => map[name];
-            set => map[name] = value;
-        }
 
         public void Add(string name, string value)
         {

@@ -21,7 +21,7 @@ using HostMap = Windows.Web.Http.HostMap;
 
 namespace Windows.Media
 {
-    public enum MediaPlaybackType { Unknown, Music, Video, Image }
+    public enum MediaPlaybackType { Music }
     public enum MediaPlaybackStatus { Closed, Changing, Stopped, Playing, Paused }
     public enum SystemMediaTransportControlsButton { Play, Pause, Stop, FastForward, Rewind, Next, Previous }
 
@@ -194,7 +194,7 @@ namespace Windows.Media
                 }, null, (Duration - basePos) / rate, Timeout.InfiniteTimeSpan);
         }
 
-        /// <summary>Opens a Uri, IStorageFile, AdaptiveMediaSource, MediaSource or MediaPlaybackItem off the caller's thread; null closes.</summary>
+        /// <summary>Opens a Uri, StorageFile, AdaptiveMediaSource, MediaSource or MediaPlaybackItem off the caller's thread; null closes.</summary>
         public void Open(object source)
         {
             int v;
@@ -241,21 +241,10 @@ namespace Windows.Media
                 case MediaPlaybackItem item:
                     return await OpenAsync(item.Source);
                 case MediaSource ms:
-                    ms.SetState(MediaSourceState.Opening);
-                    try
-                    {
-                        var r = await OpenAsync(ms.Inner);
-                        ms.SetState(MediaSourceState.Opened);
-                        return r;
-                    }
-                    catch
-                    {
-                        ms.SetState(MediaSourceState.Failed);
-                        throw;
-                    }
+                    return await OpenAsync(ms.Inner);
                 case AdaptiveMediaSource ams:
                     return await ams.OpenAsync();
-                case IStorageFile file:
+                case StorageFile file:
                     return await OpenAsync(new Uri(Path.GetFullPath(file.Path)));
                 case Uri uri when uri.IsFile:
                     if (!File.Exists(uri.LocalPath))
@@ -292,31 +281,16 @@ namespace Windows.Media
 
 namespace Windows.Media.Core
 {
-    public enum MediaSourceState { Initial, Opening, Opened, Failed, Closed }
-
-    public class MediaSourceStateChangedEventArgs
-    {
-        public MediaSourceState OldState { get; internal set; }
-        public MediaSourceState NewState { get; internal set; }
-    }
+    public class MediaSourceStateChangedEventArgs { }
 
     public class MediaSource : IMediaPlaybackSource, IDisposable
     {
         internal readonly object Inner;
-        MediaSourceState state;
         MediaSource(object inner) { Inner = inner; }
         public static MediaSource CreateFromUri(Uri uri) => new MediaSource(uri);
-        public static MediaSource CreateFromStorageFile(IStorageFile file) => new MediaSource(file);
+        public static MediaSource CreateFromStorageFile(StorageFile file) => new MediaSource(file);
         public static MediaSource CreateFromAdaptiveMediaSource(AdaptiveMediaSource source) => new MediaSource(source);
-        public event TypedEventHandler<MediaSource, MediaSourceStateChangedEventArgs> StateChanged;
-
-        internal void SetState(MediaSourceState s)
-        {
-            var e = new MediaSourceStateChangedEventArgs { OldState = state, NewState = state = s };
-            StateChanged?.Invoke(this, e);
-        }
-
-        public void Dispose() => SetState(MediaSourceState.Closed);
+        public void Dispose() { }
     }
 }
 

@@ -43,10 +43,10 @@ namespace Windows.UI.Xaml.Controls
         void Notify(MediaEvent e, Exception x)
         {
             if (e == MediaEvent.Failed)
-                MediaFailed?.Invoke(this, new ExceptionRoutedEventArgs(x.Message) { OriginalSource = this });
+                MediaFailed?.Invoke(this, new ExceptionRoutedEventArgs(x.Message));
             else
                 (e == MediaEvent.Opened ? MediaOpened : e == MediaEvent.Ended ? MediaEnded : e == MediaEvent.StateChanged ? CurrentStateChanged : SeekCompleted)
-                    ?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+                    ?.Invoke(this, new RoutedEventArgs());
         }
 
         public Uri Source
@@ -60,7 +60,7 @@ namespace Windows.UI.Xaml.Controls
         }
 
         public void SetPlaybackSource(IMediaPlaybackSource source) => engine.Open(source);
-        public bool AutoPlay { get => engine.AutoPlay; set => engine.AutoPlay = value; }
+        public bool AutoPlay { set => engine.AutoPlay = value; }
         public TimeSpan Position { get => engine.Position; set => engine.Position = value; }
         public Duration NaturalDuration => engine.Duration > TimeSpan.Zero ? new Duration(engine.Duration) : default;
         public double PlaybackRate { get => engine.Rate; set => engine.Rate = value; }
@@ -69,7 +69,7 @@ namespace Windows.UI.Xaml.Controls
         public void Play() => engine.Play();
         public void Pause() => engine.Pause();
         public void Stop() => engine.Stop();
-        public CastingSource GetAsCastingSource() => new CastingSource(this);
+        public CastingSource GetAsCastingSource() => new CastingSource();
 
         public event RoutedEventHandler MediaOpened;
         public event ExceptionRoutedEventHandler MediaFailed;

@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Numerics;
 using System.Threading.Tasks;
 using Windows.Foundation;
-using Windows.Media;
 using Windows.Media.Core;
 using Windows.Media.MediaProperties;
 using Windows.Storage;
@@ -12,29 +11,27 @@ using Windows.UI.Composition;
 
 namespace Windows.Media.MediaProperties
 {
-    public enum SphericalVideoFrameFormat { None, Unsupported, Equirectangular }
+    public enum SphericalVideoFrameFormat { Equirectangular }
 }
 
 namespace Windows.Media.Playback
 {
     public enum MediaPlayerState { Closed, Opening, Buffering, Playing, Paused, Stopped }
     public enum MediaPlaybackState { None, Opening, Buffering, Playing, Paused }
-    public enum MediaPlayerAudioCategory { Other, Movie, Media }
-    public enum MediaPlayerError { Unknown, Aborted, NetworkError, DecodingError, SourceNotSupported }
-    public enum SphericalVideoProjectionMode { Spherical, Flat }
+    public enum MediaPlayerAudioCategory { Movie, Media }
+    public enum MediaPlayerError { NetworkError, SourceNotSupported }
+    public enum SphericalVideoProjectionMode { Spherical }
 
     public class MediaPlayerFailedEventArgs
     {
         internal MediaPlayerFailedEventArgs(Exception e)
         {
             ExtendedErrorCode = e;
-            ErrorMessage = e.Message;
             Error = e is HttpRequestException || e is OperationCanceledException ? MediaPlayerError.NetworkError : MediaPlayerError.SourceNotSupported;
         }
 
         public MediaPlayerError Error { get; }
         public Exception ExtendedErrorCode { get; }
-        public string ErrorMessage { get; }
     }
 
     public class MediaPlaybackSphericalVideoProjection
@@ -81,7 +78,6 @@ namespace Windows.Media.Playback
     {
         readonly MediaEngine engine;
         Task events = Task.CompletedTask;
-        IMediaPlaybackSource source;
 
         public MediaPlayer()
         {
@@ -108,7 +104,7 @@ namespace Windows.Media.Playback
                 (e == MediaEvent.Opened ? MediaOpened : e == MediaEvent.Ended ? MediaEnded : e == MediaEvent.StateChanged ? CurrentStateChanged : SeekCompleted)?.Invoke(this, null);
         }
 
-        public bool AutoPlay { get => engine.AutoPlay; set => engine.AutoPlay = value; }
+        public bool AutoPlay { set => engine.AutoPlay = value; }
         public MediaPlayerAudioCategory AudioCategory { get; set; }
         public double Volume { get; set; } = 1;
         public TimeSpan Position { get => engine.Position; set => engine.Position = value; }
@@ -118,18 +114,10 @@ namespace Windows.Media.Playback
         public MediaPlaybackCommandManager CommandManager { get; } = new();
 
         /// <summary>Setting it opens the source off the caller's thread; null closes.</summary>
-        public IMediaPlaybackSource Source
-        {
-            get => source;
-            set
-            {
-                source = value;
-                engine.Open(value);
-            }
-        }
+        public IMediaPlaybackSource Source { set => engine.Open(value); }
 
         public void SetUriSource(Uri uri) => Source = uri == null ? null : MediaSource.CreateFromUri(uri);
-        public void SetFileSource(IStorageFile file) => Source = MediaSource.CreateFromStorageFile(file);
+        public void SetFileSource(StorageFile file) => Source = MediaSource.CreateFromStorageFile(file);
         public void Play() => engine.Play();
         public void Pause() => engine.Pause();
         public void StepForwardOneFrame() => Step(1);
@@ -160,8 +148,7 @@ namespace Windows.UI.Xaml.Controls
     public class MediaPlayerElement : Control
     {
         public Windows.Media.Playback.MediaPlayer MediaPlayer { get; private set; }
-        public Windows.UI.Xaml.Media.Stretch Stretch { get; set; } = Windows.UI.Xaml.Media.Stretch.Uniform;
-        public bool AreTransportControlsEnabled { get; set; }
+        public Windows.UI.Xaml.Media.Stretch Stretch { get; set; }
         public void SetMediaPlayer(Windows.Media.Playback.MediaPlayer mediaPlayer) => MediaPlayer = mediaPlayer;
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for the Windows platform: API presence, device family/version, display scale and host names.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -12,7 +11,7 @@ namespace Windows.Foundation.Metadata
     {
         const ushort UniversalApiContractVersion = 8;
 
-        public static bool IsApiContractPresent(string contractName, ushort majorVersion, ushort minorVersion = 0) =>
+        public static bool IsApiContractPresent(string contractName, ushort majorVersion) =>
             contractName == "Windows.Foundation.UniversalApiContract" && majorVersion <= UniversalApiContractVersion;
 
         public static bool IsTypePresent(string typeName) => typeof(ApiInformation).Assembly.GetType(typeName) != null;
@@ -48,7 +47,7 @@ namespace Windows.Graphics.Display
 
 namespace Windows.Networking
 {
-    public enum HostNameType { DomainName, Ipv4, Ipv6, Bluetooth }
+    public enum HostNameType { DomainName, Ipv4, Ipv6 }
 
     public partial class HostName
     {

@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -17,13 +16,7 @@ using Jint.Native;
 using Jint.Runtime;
 using Windows.Foundation;
 using Windows.UI.Core;
-using Windows.Web;
 using HostMap = Windows.Web.Http.HostMap;
-
-namespace Windows.Web
-{
-    public enum WebErrorStatus { Unknown = 0, CannotConnect = 14, NotFound = 404 }
-}
 
 namespace Windows.UI.Xaml.Controls
 {
@@ -33,30 +26,15 @@ namespace Windows.UI.Xaml.Controls
     public class NotifyEventArgs
     {
         public string Value { get; internal set; }
-        public Uri CallingUri { get; internal set; }
     }
 
-    public class WebViewNavigationCompletedEventArgs
-    {
-        public bool IsSuccess => true;
-        public Uri Uri { get; internal set; }
-        public WebErrorStatus WebErrorStatus => WebErrorStatus.Unknown;
-    }
-
-    public class WebViewNavigationFailedEventArgs
-    {
-        public Uri Uri { get; internal set; }
-        public WebErrorStatus WebErrorStatus { get; internal set; }
-    }
+    public class WebViewNavigationCompletedEventArgs { }
+    public class WebViewNavigationFailedEventArgs { }
 
     public class WebView : FrameworkElement
     {
         const string Prelude = "var window=this;window.external={notify:function(s){__notify(String(s))}};" +
-            "var console={log:function(){__log(Array.prototype.join.call(arguments,' '))}};" +
-            "function setTimeout(f,t){return __timer(f,+t||0,false)}function setInterval(f,t){return __timer(f,+t||0,true)}" +
-            "function clearTimeout(i){__clear(+i||0)}var clearInterval=clearTimeout;" +
-            "var document={getElementById:function(){return {}},createElement:function(){return {appendChild:function(){}}}," +
-            "body:{appendChild:function(){}},addEventListener:function(){}};var location=";
+            "function setTimeout(f,t){return __timer(f,+t||0)}function clearTimeout(i){__clear(+i||0)}var document={};var location=";
         static readonly Regex ScriptTag = new(@"<script\b([^>]*)>(.*?)</script\s*>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
         static readonly Regex SrcAttr = new(@"\bsrc\s*=\s*(?:""([^""]*)""|'([^']*)'|([^\s>]+))", RegexOptions.IgnoreCase);
         readonly Dictionary<int, Timer> timers = new();
@@ -67,12 +45,11 @@ namespace Windows.UI.Xaml.Controls
         public event TypedEventHandler<WebView, WebViewNavigationCompletedEventArgs> NavigationCompleted;
         public event WebViewNavigationFailedEventHandler NavigationFailed;
 
-        public void NavigateWithHttpRequestMessage(Windows.Web.Http.HttpRequestMessage requestMessage) => Navigate(requestMessage.RequestUri);
-
         /// <summary>Loads the page and its script files off the UI thread; then, on the dispatcher, NavigationCompleted and the
         /// scripts in document order in a new engine, or NavigationFailed when the page cannot be loaded.</summary>
-        public void Navigate(Uri source)
+        public void NavigateWithHttpRequestMessage(Windows.Web.Http.HttpRequestMessage requestMessage)
         {
+            var source = requestMessage.RequestUri;
             var n = Interlocked.Increment(ref navigation);
             Task.Run(async () =>
             {
@@ -86,9 +63,9 @@ namespace Windows.UI.Xaml.Controls
                         scripts.Add((s.Success ? await LoadScript(src) : m.Groups[2].Value, src));
                     }
                 }
-                catch (Exception e)
+                catch
                 {
-                    Post(() => NavigationFailed?.Invoke(this, new WebViewNavigationFailedEventArgs { Uri = source, WebErrorStatus = Status(e) }));
+                    Post(() => NavigationFailed?.Invoke(this, new WebViewNavigationFailedEventArgs()));
                     return;
                 }
                 Post(() =>
@@ -96,7 +73,7 @@ namespace Windows.UI.Xaml.Controls
                     if (n != navigation)
                         return;
                     Start(source);
-                    NavigationCompleted?.Invoke(this, new WebViewNavigationCompletedEventArgs { Uri = source });
+                    NavigationCompleted?.Invoke(this, new WebViewNavigationCompletedEventArgs());
                     foreach (var (code, src) in scripts)
                         if (code != null && n == navigation)
                             Run(() => engine.Execute(code, src.ToString()));
@@ -119,9 +96,8 @@ namespace Windows.UI.Xaml.Controls
                 t.Dispose();
             timers.Clear();
             engine = new Engine();
-            engine.SetValue("__notify", new Action<string>(v => Post(() => ScriptNotify?.Invoke(this, new NotifyEventArgs { Value = v, CallingUri = uri }))));
-            engine.SetValue("__log", new Action<string>(m => Trace.WriteLine("WebView console: " + m)));
-            engine.SetValue("__timer", new Func<JsValue, double, bool, int>(AddTimer));
+            engine.SetValue("__notify", new Action<string>(v => Post(() => ScriptNotify?.Invoke(this, new NotifyEventArgs { Value = v }))));
+            engine.SetValue("__timer", new Func<JsValue, double, int>(AddTimer));
             engine.SetValue("__clear", new Action<int>(ClearTimer));
             engine.Execute(Prelude + JsonSerializer.Serialize(new Dictionary<string, string>
             {
@@ -129,18 +105,16 @@ namespace Windows.UI.Xaml.Controls
             }));
         }
 
-        int AddTimer(JsValue callback, double ms, bool repeat)
+        int AddTimer(JsValue callback, double ms)
         {
             var id = ++lastTimer;
-            var due = TimeSpan.FromMilliseconds(Math.Max(ms, 0));
             timers[id] = new Timer(_ => Post(() =>
             {
                 if (!timers.ContainsKey(id))
                     return;
-                if (!repeat)
-                    ClearTimer(id);
+                ClearTimer(id);
                 Run(() => engine.Invoke(callback));
-            }), null, due, repeat ? TimeSpan.FromMilliseconds(Math.Max(ms, 1)) : Timeout.InfiniteTimeSpan);
+            }), null, TimeSpan.FromMilliseconds(Math.Max(ms, 0)), Timeout.InfiniteTimeSpan);
             return id;
         }
 
@@ -160,7 +134,7 @@ namespace Windows.UI.Xaml.Controls
 
         static async Task<string> Load(Uri uri) => uri.Scheme == "ms-appx-web"
             ? await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, Uri.UnescapeDataString(uri.AbsolutePath.TrimStart('/'))))
-            : uri.Scheme == "http" || uri.Scheme == "https" ? Encoding.UTF8.GetString((await HostMap.GetBytesAsync(uri)).Item1)
+            : uri.Scheme == "http" || uri.Scheme == "https" ? Encoding.UTF8.GetString(await HostMap.GetBytesAsync(uri))
             : throw new NotSupportedException("Unsupported scheme: " + uri.Scheme);
 
         static async Task<string> LoadScript(Uri uri)
@@ -168,9 +142,5 @@ namespace Windows.UI.Xaml.Controls
             try { return await Load(uri); }
             catch (Exception e) { Trace.WriteLine($"WebView could not load {uri}: {e.Message}"); return null; }
         }
-
-        static WebErrorStatus Status(Exception e) => e is HttpRequestException h
-            ? h.StatusCode is HttpStatusCode c ? (WebErrorStatus)(int)c : WebErrorStatus.CannotConnect
-            : e is FileNotFoundException || e is DirectoryNotFoundException ? WebErrorStatus.NotFound : WebErrorStatus.Unknown;
     }
 }

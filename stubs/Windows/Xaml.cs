@@ -9,7 +9,6 @@ using Windows.Foundation;
 using Windows.Storage.Streams;
 using Windows.UI.Composition;
 using Windows.UI.Core;
-using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Input;
 
 namespace Windows.UI.Xaml
@@ -18,25 +17,19 @@ namespace Windows.UI.Xaml
     public delegate void ExceptionRoutedEventHandler(object sender, ExceptionRoutedEventArgs e);
     public delegate void SizeChangedEventHandler(object sender, SizeChangedEventArgs e);
 
-    public enum Visibility { Visible, Collapsed }
-    public enum FocusState { Unfocused, Pointer, Keyboard, Programmatic }
-    public enum HorizontalAlignment { Left, Center, Right, Stretch }
-    public enum VerticalAlignment { Top, Center, Bottom, Stretch }
+    public enum HorizontalAlignment { Stretch }
+    public enum VerticalAlignment { Stretch }
 
-    public partial class RoutedEventArgs : EventArgs
-    {
-        public object OriginalSource { get; set; }
-    }
+    public partial class RoutedEventArgs : EventArgs { }
 
     public partial class ExceptionRoutedEventArgs(string errorMessage) : RoutedEventArgs
     {
         public string ErrorMessage { get; } = errorMessage;
     }
 
-    public partial class SizeChangedEventArgs(Size previousSize, Size newSize) : RoutedEventArgs
+    public partial class SizeChangedEventArgs(Size newSize) : RoutedEventArgs
     {
         public Size NewSize { get; } = newSize;
-        public Size PreviousSize { get; } = previousSize;
     }
 
     public partial class DependencyObject
@@ -48,13 +41,10 @@ namespace Windows.UI.Xaml
     {
         public double Opacity { get; set; } = 1;
         public bool IsHitTestVisible { get; set; } = true;
-        public Visibility Visibility { get; set; }
         public event TypedEventHandler<UIElement, GettingFocusEventArgs> GettingFocus;
 
         internal Visual ElementVisual, ChildVisual;
         internal virtual IList<UIElement> VisualChildren => Array.Empty<UIElement>();
-
-        internal void RaiseGettingFocus(GettingFocusEventArgs e) => GettingFocus?.Invoke(this, e);
 
         public void Arrange(Rect finalRect)
         {
@@ -67,32 +57,29 @@ namespace Windows.UI.Xaml
         internal virtual void ArrangeCore(Rect rect)
         {
             foreach (var child in VisualChildren)
-                child.ArrangeCore(new Rect(0, 0, rect.Width, rect.Height));
+                child.ArrangeCore(rect);
         }
     }
 
     public partial class FrameworkElement : UIElement
     {
         bool loaded;
-        public double Width { get; set; } = double.NaN;
-        public double Height { get; set; } = double.NaN;
         public double ActualWidth { get; private set; }
         public double ActualHeight { get; private set; }
-        public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Stretch;
-        public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Stretch;
+        public HorizontalAlignment HorizontalAlignment { get; set; }
+        public VerticalAlignment VerticalAlignment { get; set; }
         public event SizeChangedEventHandler SizeChanged;
         public event RoutedEventHandler Loaded;
 
         internal override void ArrangeCore(Rect rect)
         {
             var old = new Size(ActualWidth, ActualHeight);
-            var size = Visibility == Visibility.Collapsed ? new Size() : new Size(double.IsNaN(Width) ? rect.Width : Math.Min(Width, rect.Width),
-                double.IsNaN(Height) ? rect.Height : Math.Min(Height, rect.Height));
+            var size = new Size(rect.Width, rect.Height);
             ActualWidth = size.Width;
             ActualHeight = size.Height;
-            base.ArrangeCore(new Rect(0, 0, size.Width, size.Height));
+            base.ArrangeCore(rect);
             if (old != size)
-                SizeChanged?.Invoke(this, new SizeChangedEventArgs(old, size));
+                SizeChanged?.Invoke(this, new SizeChangedEventArgs(size));
             if (!loaded)
             {
                 loaded = true;
@@ -144,25 +131,18 @@ namespace Windows.UI.Xaml.Input
     {
         public bool Cancel { get; set; }
         public DependencyObject NewFocusedElement { get; set; }
-        public DependencyObject OldFocusedElement { get; set; }
+        public DependencyObject OldFocusedElement { get; }
     }
 }
 
 namespace Windows.UI.Xaml.Controls
 {
-    public enum RequiresPointer { Never, WhenEngaged, WhenFocused }
+    public enum RequiresPointer { Never }
 
     public partial class Control : FrameworkElement
     {
         public bool IsTabStop { get; set; } = true;
         public RequiresPointer RequiresPointer { get; set; }
-
-        public bool Focus(FocusState value)
-        {
-            var e = new GettingFocusEventArgs { NewFocusedElement = this };
-            RaiseGettingFocus(e);
-            return !e.Cancel && e.NewFocusedElement == this;
-        }
     }
 
     public partial class ContentControl : Control
@@ -184,13 +164,13 @@ namespace Windows.UI.Xaml.Controls
     public partial class Image : FrameworkElement
     {
         public Media.ImageSource Source { get; set; }
-        public Media.Stretch Stretch { get; set; } = Media.Stretch.Uniform;
+        public Media.Stretch Stretch { get; set; }
     }
 }
 
 namespace Windows.UI.Xaml.Media
 {
-    public enum Stretch { None, Fill, Uniform, UniformToFill }
+    public enum Stretch { Uniform, UniformToFill }
 
     public partial class ImageSource : DependencyObject { }
 
@@ -227,7 +207,7 @@ namespace Windows.UI.Xaml.Media.Imaging
             string error;
             try
             {
-                var data = uri.IsFile ? await File.ReadAllBytesAsync(uri.LocalPath) : (await Web.Http.HostMap.GetBytesAsync(uri)).Item1;
+                var data = uri.IsFile ? await File.ReadAllBytesAsync(uri.LocalPath) : await Web.Http.HostMap.GetBytesAsync(uri);
                 error = data.Length == 0 ? "The image is empty: " + uri : null;
             }
             catch (Exception ex)

@@ -37,7 +37,7 @@ namespace Telvimex.Media.Adaptive
         public XDocument ToXml() => new XDocument(E("MPD",
             A("id", ID),
             A("type", "static"),
-            A("profiles", Profile switch { DashProfile.ISOONDEMAND2011 => "urn:mpeg:dash:profile:isoff-on-demand:2011", _ => throw new NotSupportedException() }),
+            A("profiles", "urn:mpeg:dash:profile:isoff-on-demand:2011"),
             A("mediaPresentationDuration", Duration(MediaPresentationDuration)),
             A("minBufferTime", Duration(MinBufferTime)),
             Periods.Select(p => E("Period", p.AdaptationSets.Select(a => a.ToXml())))));
@@ -46,7 +46,6 @@ namespace Telvimex.Media.Adaptive
 
         internal static XElement E(string name, params object[] content) => new XElement(Ns + name, content);
 
-        /// <summary>An attribute, or nothing when the value is null.</summary>
         internal static XAttribute A(string name, object value) => value == null ? null : new XAttribute(name, value);
     }
 

@@ -23,13 +23,9 @@ namespace Telvimex.Media.Core
         private double volume = 1;
         private double playbackRate = 1;
 
-        /// <summary>Raised when CurrentState changes.</summary>
         public event TypedEventHandler<MediaHandlerBase, MediaHandlerState> CurrentStateChanged;
-        /// <summary>Raised by ReportMediaOpened.</summary>
         public event TypedEventHandler<MediaHandlerBase, object> MediaOpened;
-        /// <summary>Raised by ReportMediaEnded.</summary>
         public event TypedEventHandler<MediaHandlerBase, object> MediaEnded;
-        /// <summary>Raised by ReportMediaFailed with its exception.</summary>
         public event TypedEventHandler<MediaHandlerBase, Exception> MediaFailed;
 
         /// <summary>The menus the media control shows.</summary>
@@ -61,7 +57,6 @@ namespace Telvimex.Media.Core
         }
         public TimeSpan Duration => DurationOverride;
 
-        /// <summary>Stores the volume (1 at first) and passes it to SetVolume.</summary>
         public double Volume
         {
             get => volume;
@@ -72,7 +67,6 @@ namespace Telvimex.Media.Core
             }
         }
 
-        /// <summary>Stores the rate (1 at first) and passes it to SetPlaybackRate.</summary>
         public double PlaybackRate
         {
             get => playbackRate;
@@ -93,7 +87,6 @@ namespace Telvimex.Media.Core
         public Task Stop() => StopOverride();
         public Task Next() => NextOverride();
         public Task Previous() => PreviousOverride();
-        /// <summary>Steps the given number of frames.</summary>
         public Task FrameByFrame(int frames) => FrameByFrameOverride(frames);
         /// <summary>The menu item the media control focuses first, or null.</summary>
         public abstract MediaHandlerMenuItem GetFocusMenuItem();

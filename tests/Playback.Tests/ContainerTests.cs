@@ -11,12 +11,12 @@ using Windows.Foundation;
 using Windows.Graphics.Display;
 using Windows.Storage;
 using Windows.UI.Composition;
-using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Hosting;
 using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Media.Imaging;
 using Xunit;
+using static TestHost;
 using Q = TelvimexTube.YouTubeQuality;
 using S = Telvimex.Media.Core.MediaHandlerState;
 
@@ -35,26 +35,6 @@ public class ContainerTests
 
     static YouTubeEntry E(string id = "tvxSample01") => new YouTubeEntry { ID = id, Title = id, AuthorDisplayName = "ctr" };
 
-    static Task Ui(Func<Task> f) => Window.Current.Dispatcher.RunTaskAsync(f).WaitAsync(TimeSpan.FromSeconds(30));
-
-    static async Task Until(Func<bool> c)
-    {
-        for (var i = 0; i < 100 && !c(); i++)
-            await Task.Delay(50);
-        Assert.True(c());
-    }
-
-    static async Task<myTubeHandlerContainer> Host(IVideoHandler h)
-    {
-        TestHost.Start();
-        var c = new myTubeHandlerContainer();
-        Window.Current.Content = c;
-        await c.Register();
-        c.Arrange(new Rect(0, 0, 1280, 720));
-        await c.SetCurrentVideoHandler(h);
-        return c;
-    }
-
     static Grid Player(myTubeHandlerContainer c) => (Grid)((Grid)c.Content).Children[0];
     static Image Thumb(myTubeHandlerContainer c) => (Image)((Grid)c.Content).Children[1];
     static SpriteVisual Sprite(myTubeHandlerContainer c) => (SpriteVisual)ElementCompositionPreview.GetElementChildVisual(Player(c));
@@ -66,7 +46,7 @@ public class ContainerTests
         DisplayInformation.Scale = 1.5;
         try
         {
-            var c = await Host(null);
+            var c = await HostAsync(null);
             var content = c.Content;
             await c.Register();
             Assert.Same(content, c.Content);
@@ -106,7 +86,7 @@ public class ContainerTests
     public Task Transport_ReachesHandler() => Ui(async () =>
     {
         var h = new MediaPlayerHandler();
-        var c = await Host(h);
+        var c = await HostAsync(h);
         var list = new[] { E(), E("tvxVevo0002") };
         await h.OpenVideo(list[0], Q.Q360p, TimeSpan.Zero, list);
         await c.Pause();
@@ -131,7 +111,7 @@ public class ContainerTests
     [Fact]
     public Task NoHandler_ReadsZero_CommandsAndClicksDoNothing() => Ui(async () =>
     {
-        var c = await Host(null);
+        var c = await HostAsync(null);
         c.Position = TimeSpan.FromSeconds(5);
         c.Volume = 0.5;
         c.PlaybackRate = 2;
@@ -144,7 +124,7 @@ public class ContainerTests
     public Task QualityMenu_FollowsHandler_ClickChangesQuality() => Ui(async () =>
     {
         var h = new MediaPlayerHandler();
-        var c = await Host(h);
+        var c = await HostAsync(h);
         await h.OpenVideo(E(), Q.Q720p, TimeSpan.Zero);
         await Until(() => h.AvailableQualities != null && c.GetFocusMenuItem() == Item(c, Q.Q720p));
         Assert.Equal(h.AvailableQualities.OrderBy(q => q), c.Menus[0].Items.Where(i => i.IsVisible).Select(i => (Q)i.Tag).OrderBy(q => q));
@@ -159,7 +139,7 @@ public class ContainerTests
     public Task QualityMenu_AllShownUntilKnown_ClicksIgnoredWhenNothingRuns() => Ui(async () =>
     {
         var h = new MediaPlayerHandler();
-        var c = await Host(h);
+        var c = await HostAsync(h);
         Assert.All(c.Menus[0].Items, i => Assert.True(i.IsVisible));
         Assert.False(await c.Menus[0].ClickItem(Item(c, Q.Q480p)));
         await h.OpenVideo(E(), Q.Q360p, TimeSpan.Zero);
@@ -173,7 +153,7 @@ public class ContainerTests
     public Task Thumbnail_SavedFileAndAudioUri_HiddenForVideo() => Ui(async () =>
     {
         var h = new MediaPlayerHandler();
-        var c = await Host(h);
+        var c = await HostAsync(h);
         var dir = Directory.CreateDirectory(Path.Combine(ApplicationData.Current.LocalFolder.Path, "ctrSaved")).FullName;
         var thumb = Path.Combine(dir, TransferManager.ThumbFileName);
         File.WriteAllBytes(Path.Combine(dir, TransferManager.AudioFileName), new byte[] { 1 });
@@ -197,7 +177,7 @@ public class ContainerTests
     public Task StatesEvents_Mirrored_PlaylistControls_AspectRatio() => Ui(async () =>
     {
         var h = new MediaPlayerHandler();
-        var c = await Host(h);
+        var c = await HostAsync(h);
         var states = new List<S>();
         var events = new List<string>();
         c.CurrentStateChanged += (s, e) => states.Add(e);

@@ -6,13 +6,13 @@ using myTube.Playback;
 using myTube.Playback.Handlers;
 using Telvimex.Helpers;
 using TelvimexTube;
-using Windows.Foundation;
 using Windows.Media.Casting;
 using Windows.System.Profile;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Media;
 using Xunit;
+using static TestHost;
 using Q = TelvimexTube.YouTubeQuality;
 using S = myTube.Playback.Handlers.VideoHandlerState;
 
@@ -22,34 +22,17 @@ public class MediaElementHandlerTests : IAsyncLifetime
 
     public Task InitializeAsync() => Task.CompletedTask;
 
-    public Task DisposeAsync() => container == null ? Task.CompletedTask : Window.Current.Dispatcher.RunTaskAsync(container.Deregister);
+    public Task DisposeAsync() => container == null ? Task.CompletedTask : Ui(container.Deregister);
 
     static readonly YouTubeEntry Sample = new YouTubeEntry { ID = "tvxSample01", Title = "Harbour at dawn", AuthorDisplayName = "Telvimex Samples" };
     static readonly TimeSpan Zero = TimeSpan.Zero;
 
-    static Task<T> UI<T>(Func<Task<T>> f) => Window.Current.Dispatcher.RunAsync(f);
-
     // Hosts a new handler in the container as the app does.
     async Task<MediaElementHandler> Host()
     {
-        TestHost.Start();
         var h = new MediaElementHandler();
-        return await UI(async () =>
-        {
-            var c = container = new myTubeHandlerContainer();
-            Window.Current.Content = c;
-            await c.Register();
-            c.Arrange(new Rect(0, 0, 1280, 720));
-            await c.SetCurrentVideoHandler(h);
-            return h;
-        });
-    }
-
-    static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 250 && !done(); i++)
-            await Task.Delay(20);
-        Assert.True(done());
+        container = await Ui(() => HostAsync(h));
+        return h;
     }
 
     // The handler's grid holds the video element, then the audio element.
@@ -70,7 +53,7 @@ public class MediaElementHandlerTests : IAsyncLifetime
     public async Task Open_DowngradesPlaysAndReports()
     {
         var h = await Host();
-        Assert.Equal(Q.Q720p, await UI(() => h.OpenVideo(Sample, Q.Q720p60fps, Zero)));
+        Assert.Equal(Q.Q720p, await Ui(() => h.OpenVideo(Sample, Q.Q720p60fps, Zero)));
         await Until(() => h.State == S.Playing);
         Assert.Equal(new[] { Q.Audio, Q.Q360p, Q.Q480p, Q.Q720p, Q.Q1080p, Q.Q1080p60fps }, h.AvailableQualities);
         var status = h.GetStatus();
@@ -85,7 +68,7 @@ public class MediaElementHandlerTests : IAsyncLifetime
         try
         {
             var h = await Host();
-            await UI(() => h.OpenVideo(Sample, Q.Q1080p, Zero));
+            await Ui(() => h.OpenVideo(Sample, Q.Q1080p, Zero));
             var (video, audio) = Elements();
             await Until(() => h.State == S.Playing && video.NaturalDuration.TimeSpan == TimeSpan.FromSeconds(212));
             Assert.Contains("itag=140", audio.Source.Query);
@@ -112,10 +95,10 @@ public class MediaElementHandlerTests : IAsyncLifetime
         try
         {
             var h = await Host();
-            await UI(() => h.OpenVideo(Sample, Q.Q1080p, TimeSpan.FromSeconds(10)));
+            await Ui(() => h.OpenVideo(Sample, Q.Q1080p, TimeSpan.FromSeconds(10)));
             var (video, audio) = Elements();
             await Until(() => audio.CurrentState == MediaElementState.Playing && audio.Position > TimeSpan.FromSeconds(10));
-            await UI(async () =>
+            await Ui(async () =>
             {
                 await h.Pause();
                 h.PlaybackRate = rate;
@@ -142,8 +125,8 @@ public class MediaElementHandlerTests : IAsyncLifetime
             var h = await Host();
             MediaThumbnailChanged thumb = null;
             h.ThumbnailChanged += (s, e) => thumb = e;
-            await UI(() => h.OpenVideo(Sample, Q.Q360p, Zero));
-            var result = await UI(() => h.ChangeQuality(Q.Audio, true));
+            await Ui(() => h.OpenVideo(Sample, Q.Q360p, Zero));
+            var result = await Ui(() => h.ChangeQuality(Q.Audio, true));
             if (!allowed)
             {
                 Assert.Null(result);
@@ -164,11 +147,11 @@ public class MediaElementHandlerTests : IAsyncLifetime
     public async Task ChangeQuality_ResumesAtThePosition()
     {
         var h = await Host();
-        await UI(() => h.OpenVideo(Sample, Q.Q360p, TimeSpan.FromSeconds(60)));
+        await Ui(() => h.OpenVideo(Sample, Q.Q360p, TimeSpan.FromSeconds(60)));
         await Until(() => h.State == S.Playing);
         Q? changed = null;
         h.QualityChanged += (s, e) => changed = e.NewQuality;
-        Assert.Equal(Q.Q720p, await UI(() => h.ChangeQuality(Q.Q720p, true)));
+        Assert.Equal(Q.Q720p, await Ui(() => h.ChangeQuality(Q.Q720p, true)));
         await Until(() => h.State == S.Playing && h.Position >= TimeSpan.FromSeconds(60));
         Assert.Equal(Q.Q720p, changed);
     }
@@ -178,7 +161,7 @@ public class MediaElementHandlerTests : IAsyncLifetime
     {
         var h = await Host();
         var e = new YouTubeEntry { ID = "tvxGone" + Guid.NewGuid().ToString("N")[..8], AuthorDisplayName = "Nobody" };
-        await Assert.ThrowsAnyAsync<Exception>(() => UI(() => h.OpenVideo(e, Q.Q360p, Zero)));
+        await Assert.ThrowsAnyAsync<Exception>(() => Ui(() => h.OpenVideo(e, Q.Q360p, Zero)));
         await Until(() => h.State == S.Closed);
         // info, then watch page with decipher, then watch page alone, five times over.
         Assert.Equal(string.Concat(Enumerable.Repeat("iww", 5)), Loads(0, e.ID));
@@ -191,7 +174,7 @@ public class MediaElementHandlerTests : IAsyncLifetime
     {
         var h = await Host();
         var skip = TestHost.Server.Requests.Count;
-        await UI(() => h.OpenVideo(new YouTubeEntry { ID = "tvxVevo0002", AuthorDisplayName = author }, Q.Q720p, Zero));
+        await Ui(() => h.OpenVideo(new YouTubeEntry { ID = "tvxVevo0002", AuthorDisplayName = author }, Q.Q720p, Zero));
         Assert.Equal(loads, Loads(skip, "tvxVevo0002"));
     }
 
@@ -200,15 +183,15 @@ public class MediaElementHandlerTests : IAsyncLifetime
     {
         var h = await Host();
         var tv = CastingDevice.AddHostDevice("dlna-tv", "Living room TV");
-        await UI(() => h.OpenVideo(Sample, Q.Q720p, Zero));
-        var device = (await UI(() => h.FindCastingDevices())).Single(d => d.Id == "dlna-tv");
+        await Ui(() => h.OpenVideo(Sample, Q.Q720p, Zero));
+        var device = (await Ui(() => h.FindCastingDevices())).Single(d => d.Id == "dlna-tv");
         Assert.Equal("Living room TV", device.Name);
-        Assert.True(await UI(() => h.CastToDevice(device)));
+        Assert.True(await Ui(() => h.CastToDevice(device)));
         await Until(() => Conn(h)?.Source != null);
         var c = Conn(h);
         Assert.Equal((tv, CastingConnectionState.Connected), (c.Device, c.State));
         Assert.Contains("Casting to: Living room TV", h.GetStatus());
-        await Window.Current.Dispatcher.RunTaskAsync(() => h.CancelCasting());
+        await Ui(() => h.CancelCasting());
         Assert.Equal(CastingConnectionState.Disconnected, c.State);
         Assert.Null(Conn(h));
     }
@@ -218,9 +201,9 @@ public class MediaElementHandlerTests : IAsyncLifetime
     {
         var h = await Host();
         CastingDevice.AddHostDevice("dlna-bad", "Broken TV").FailsOnCast = true;
-        await UI(() => h.OpenVideo(Sample, Q.Q720p, Zero));
-        var device = (await UI(() => h.FindCastingDevices())).Single(d => d.Id == "dlna-bad");
-        await UI(() => h.CastToDevice(device));
+        await Ui(() => h.OpenVideo(Sample, Q.Q720p, Zero));
+        var device = (await Ui(() => h.FindCastingDevices())).Single(d => d.Id == "dlna-bad");
+        await Ui(() => h.CastToDevice(device));
         await Until(() => h.VideoCastingDevice == null && Conn(h) == null && h.State == S.Playing);
     }
 }

@@ -19,6 +19,7 @@ using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Media;
 using Xunit;
+using static TestHost;
 using B = Windows.Media.SystemMediaTransportControlsButton;
 using Q = TelvimexTube.YouTubeQuality;
 using S = myTube.Playback.Handlers.VideoHandlerState;
@@ -49,7 +50,7 @@ namespace Playback.Tests
             try
             {
                 Trace.Listeners.Remove(this);
-                await ui(() => container?.Deregister() ?? Task.CompletedTask);
+                await Ui(() => container?.Deregister() ?? Task.CompletedTask);
             }
             finally
             {
@@ -60,42 +61,24 @@ namespace Playback.Tests
             }
         }
 
-        static Task<T> ui<T>(Func<Task<T>> f) => Window.Current.Dispatcher.RunAsync(f);
-
-        static Task ui(Func<Task> f) => Window.Current.Dispatcher.RunTaskAsync(f);
-
         Task press(B button) => Window.Current.Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Normal, () => player().SystemMediaTransportControls.PressButton(button));
 
         static YouTubeEntry entry(string id, string author = "Telvimex Samples") =>
             new YouTubeEntry { ID = id, AuthorDisplayName = author, Projection = id == Sphere ? VideoProjection.Spherical : 0 };
 
-        static async Task until(Func<bool> condition, int ms = 5000)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition() && clock.ElapsedMilliseconds < ms)
-            {
-                await Task.Delay(10);
-            }
-            Assert.True(condition());
-        }
-
         MediaPlayer player(string name = "videoPlayer") => (MediaPlayer)typeof(MediaPlayerHandler).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(h);
 
-        Task host(bool element = false, bool commands = false) => ui(async () =>
+        Task host(bool element = false, bool commands = false) => Ui(async () =>
         {
-            container = new myTubeHandlerContainer();
-            Window.Current.Content = container;
-            await container.Register();
-            container.Arrange(new Rect(0, 0, 1280, 720));
             h = new MediaPlayerHandler { UseMediaPlayerElement = element, UseCommandManager = commands, TransportControlsLingerAfterPlayback = commands };
-            await container.SetCurrentVideoHandler(h);
+            container = await HostAsync(h);
         });
 
         async Task<Q> open(string id, Q quality, double at = 0, IList<YouTubeEntry> list = null, string author = "Telvimex Samples")
         {
             var e = list?.First(x => x.ID == id) ?? entry(id, author);
-            var q = await ui(() => h.OpenVideo(e, quality, TimeSpan.FromSeconds(at), list));
-            await until(() => h.State == S.Playing && h.AvailableQualities != null);
+            var q = await Ui(() => h.OpenVideo(e, quality, TimeSpan.FromSeconds(at), list));
+            await Until(() => h.State == S.Playing && h.AvailableQualities != null);
             return q;
         }
 
@@ -103,7 +86,7 @@ namespace Playback.Tests
         async Task<MediaPlayer> audioPlaying()
         {
             var audio = player("audioPlayer");
-            await until(() => audio.CurrentState == MediaPlayerState.Playing);
+            await Until(() => audio.CurrentState == MediaPlayerState.Playing);
             await Task.Delay(300);
             return audio;
         }
@@ -120,7 +103,7 @@ namespace Playback.Tests
             Assert.Equal((opened, fps), (h.CurrentQuality, h.Framerate));
             Assert.Equal(new[] { Q.Audio, Q.Q360p, Q.Q480p, Q.Q720p, Q.Q1080p, Q.Q1080p60fps }, h.AvailableQualities);
             Assert.NotNull(h.GetMediaPlayerBrush());
-            await until(() => h.Position > TimeSpan.FromSeconds(0.2));
+            await Until(() => h.Position > TimeSpan.FromSeconds(0.2));
             Assert.Contains("Audio player state: None", h.GetStatus());
         }
 
@@ -191,16 +174,16 @@ namespace Playback.Tests
             }
             await open(Sample, Q.Q1080p);
             var audio = await audioPlaying();
-            await ui(h.Pause);
-            await until(() => audio.CurrentState == MediaPlayerState.Paused);
+            await Ui(h.Pause);
+            await Until(() => audio.CurrentState == MediaPlayerState.Paused);
             h.Position = TimeSpan.FromSeconds(30);
-            await until(() => Math.Abs((audio.Position - TimeSpan.FromSeconds(30)).TotalSeconds) < 0.01);
-            await ui(h.Play);
+            await Until(() => Math.Abs((audio.Position - TimeSpan.FromSeconds(30)).TotalSeconds) < 0.01);
+            await Ui(h.Play);
             await audioPlaying();
             audio.Position = player().Position + TimeSpan.FromSeconds(20);
-            await until(() => Math.Abs((audio.Position - player().Position).TotalSeconds) < 0.1, 2000);
+            await Until(() => Math.Abs((audio.Position - player().Position).TotalSeconds) < 0.1, 2000);
             audio.Pause();
-            await until(() => audio.CurrentState == MediaPlayerState.Playing, 2000);
+            await Until(() => audio.CurrentState == MediaPlayerState.Playing, 2000);
         }
 
         [Theory]
@@ -217,7 +200,7 @@ namespace Playback.Tests
             h.PlaybackRate = userRate;
             var audio = await audioPlaying();
             audio.Position = player().Position - TimeSpan.FromSeconds(videoAhead);
-            await until(() => player().PlaybackSession.PlaybackRate != userRate, 2000);
+            await Until(() => player().PlaybackSession.PlaybackRate != userRate, 2000);
             Assert.Equal(rate, player().PlaybackSession.PlaybackRate, 3);
         }
 
@@ -228,11 +211,11 @@ namespace Playback.Tests
             var thumbs = new List<MediaThumbnailChanged>();
             h.ThumbnailChanged += (s, e) => thumbs.Add(e);
             Assert.Equal(Q.Audio, await open(Sample, Q.Audio));
-            await until(() => thumbs.LastOrDefault()?.Uri?.ToString().EndsWith("maxresdefault.jpg") == true);
-            Assert.Equal(Q.Audio, await ui(() => h.ChangeQuality(Q.Audio, true)));
+            await Until(() => thumbs.LastOrDefault()?.Uri?.ToString().EndsWith("maxresdefault.jpg") == true);
+            Assert.Equal(Q.Audio, await Ui(() => h.ChangeQuality(Q.Audio, true)));
             AnalyticsInfo.VersionInfo.DeviceFamily = "Windows.Xbox";
             SharedSettings.XboxMultiProcessBackgroundAudio = true;
-            Assert.Null(await ui(() => h.ChangeQuality(Q.Audio, true)));
+            Assert.Null(await Ui(() => h.ChangeQuality(Q.Audio, true)));
         }
 
         [Theory]
@@ -261,8 +244,8 @@ namespace Playback.Tests
         {
             await host();
             await open(Sample, Q.Q360p, 60);
-            Assert.Equal(Q.Q1080p60fps, await ui(() => h.ChangeQuality(Q.Q1440p, true)));
-            await until(() => h.State == S.Playing);
+            Assert.Equal(Q.Q1080p60fps, await Ui(() => h.ChangeQuality(Q.Q1440p, true)));
+            await Until(() => h.State == S.Playing);
             Assert.InRange(h.Position.TotalSeconds, 60, 65);
             Assert.Equal((Q.Q1080p60fps, Q.Q1440p), (h.CurrentQuality, h.RequestedQuality));
         }
@@ -274,8 +257,8 @@ namespace Playback.Tests
         {
             Settings.OpenVideoRetryCount = retries;
             await host();
-            await Assert.ThrowsAnyAsync<Exception>(() => ui(() => h.OpenVideo(entry("tvxUnknown9"), Q.Q720p, TimeSpan.Zero)));
-            await until(() => h.State == S.Closed);
+            await Assert.ThrowsAnyAsync<Exception>(() => Ui(() => h.OpenVideo(entry("tvxUnknown9"), Q.Q720p, TimeSpan.Zero)));
+            await Until(() => h.State == S.Closed);
             Assert.Equal(attempts, logged("Playback exception, attempt"));
         }
 
@@ -306,7 +289,7 @@ namespace Playback.Tests
             Assert.Same(player(), element.MediaPlayer);
             await open(Sample, Q.Q1080p, 10);
             var audio = player("audioPlayer");
-            await ui(h.Pause);
+            await Ui(h.Pause);
             var at = h.Position;
             await h.NextFrame(6);
             await h.NextFrame(-3);
@@ -326,9 +309,9 @@ namespace Playback.Tests
             await host();
             await open(Sample, Q.Q720p);
             await press(B.Pause);
-            await until(() => h.State == S.Paused);
+            await Until(() => h.State == S.Paused);
             await press(B.Play);
-            await until(() => h.State == S.Playing);
+            await Until(() => h.State == S.Playing);
         }
 
         [Fact]
@@ -342,13 +325,13 @@ namespace Playback.Tests
             await press(B.Rewind);
             Assert.InRange(h.Position.TotalSeconds, 30, 31);
             await press(B.Pause);
-            await until(() => h.State == S.Paused && player().CurrentState == MediaPlayerState.Paused);
-            await ui(h.Stop);
+            await Until(() => h.State == S.Paused && player().CurrentState == MediaPlayerState.Paused);
+            await Ui(h.Stop);
             await press(B.Play);
-            await until(() => h.State == S.Playing && h.Position < TimeSpan.FromSeconds(5));
+            await Until(() => h.State == S.Playing && h.Position < TimeSpan.FromSeconds(5));
             Assert.Equal(MediaCommandEnablingRule.Always, player().CommandManager.NextBehavior.EnablingRule);
             await press(B.Next);
-            await until(() => h.CurrentEntry.ID == Vevo && h.State == S.Playing);
+            await Until(() => h.CurrentEntry.ID == Vevo && h.State == S.Playing);
             Assert.Equal(MediaCommandEnablingRule.Never, player().CommandManager.NextBehavior.EnablingRule);
         }
 
@@ -361,7 +344,7 @@ namespace Playback.Tests
             var list = new[] { entry(Sample), entry(Sphere) };
             await open(Sphere, Q.Q720p, at, list);
             await press(B.Previous);
-            await until(() => h.CurrentEntry.ID == then && h.State == S.Playing && h.Position < TimeSpan.FromSeconds(3));
+            await Until(() => h.CurrentEntry.ID == then && h.State == S.Playing && h.Position < TimeSpan.FromSeconds(3));
         }
 
         [Fact]
@@ -371,9 +354,9 @@ namespace Playback.Tests
             var list = new[] { entry(Sample), entry(Sphere) };
             await open(Sample, Q.Q720p, 0, list);
             Assert.Equal((true, false), (h.PlaylistButtons.NextButton, h.PlaylistButtons.PreviousButton));
-            await ui(h.Next);
+            await Ui(h.Next);
             Assert.Equal((Sphere, false, true), (h.CurrentEntry.ID, h.PlaylistButtons.NextButton, h.PlaylistButtons.PreviousButton));
-            await ui(h.Prev);
+            await Ui(h.Prev);
             Assert.Equal(Sample, h.CurrentEntry.ID);
         }
     }

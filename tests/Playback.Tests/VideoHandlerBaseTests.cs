@@ -4,11 +4,11 @@ using System.Threading.Tasks;
 using myTube.Playback;
 using myTube.Playback.Handlers;
 using TelvimexTube;
-using Windows.Foundation;
 using Windows.Media;
 using Windows.System.Profile;
 using Windows.UI.Xaml;
 using Xunit;
+using static TestHost;
 using B = Windows.Media.SystemMediaTransportControlsButton;
 
 /// <summary>The base's rules, through real handlers hosted in the container.</summary>
@@ -22,14 +22,9 @@ public class VideoHandlerBaseTests
 
     static YouTubeEntry[] List() => new[] { E(), E(), E() };
 
-    static Task Run<T>(T h, Func<T, Task> body) where T : IVideoHandler => Window.Current.Dispatcher.RunTaskAsync(async () =>
+    static Task Run<T>(T h, Func<T, Task> body) where T : IVideoHandler => Ui(async () =>
     {
-        TestHost.Start();
-        var c = new myTubeHandlerContainer();
-        Window.Current.Content = c;
-        await c.Register();
-        c.Arrange(new Rect(0, 0, 1280, 720));
-        await c.SetCurrentVideoHandler(h);
+        var c = await HostAsync(h);
         try
         {
             await body(h);
@@ -44,13 +39,6 @@ public class VideoHandlerBaseTests
             Smtc.PlaybackStatus = default;
         }
     });
-
-    static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 100 && !done(); i++)
-            await Task.Delay(50);
-        Assert.True(done());
-    }
 
     [Theory]
     [InlineData(false)]

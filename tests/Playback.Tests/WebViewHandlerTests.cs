@@ -1,14 +1,12 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using myTube.Playback.Handlers;
 using Telvimex.Helpers;
 using TelvimexTube;
-using Windows.Foundation;
-using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Xunit;
+using static TestHost;
 using Q = TelvimexTube.YouTubeQuality;
 using S = myTube.Playback.Handlers.VideoHandlerState;
 
@@ -22,39 +20,21 @@ namespace Playback.Tests
 
         public Task InitializeAsync()
         {
-            TestHost.Start();
-            return ui(async () =>
+            return Ui(async () =>
             {
-                c = new myTubeHandlerContainer();
-                Window.Current.Content = c;
-                await c.Register();
-                c.Arrange(new Rect(0, 0, 1280, 720));
-                await c.SetCurrentVideoHandler(h = new WebViewHandler());
+                c = await HostAsync(h = new WebViewHandler());
                 page = Helper.FindChildren<WebView>(c).Single();
-                return 0;
             });
         }
 
-        public Task DisposeAsync() => ui(async () => { await c.Deregister(); return 0; });
+        public Task DisposeAsync() => Ui(c.Deregister);
 
-        static Task<T> ui<T>(Func<Task<T>> f) => Window.Current.Dispatcher.RunAsync(f);
-
-        static Task<T> read<T>(Func<T> f) => ui(() => Task.FromResult(f()));
+        static Task<T> read<T>(Func<T> f) => Ui(() => Task.FromResult(f()));
 
         // Runs script in the page, as InvokeScriptAsync("eval", …) does on the platform.
         Task<string> js(string code) => page.InvokeScriptAsync("eval", new[] { code });
 
-        Task<Q> open(string id) => ui(() => h.OpenVideo(new YouTubeEntry { ID = id, Title = id }, Q.Q720p, TimeSpan.Zero));
-
-        static async Task until(Func<bool> condition)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition() && clock.ElapsedMilliseconds < 5000)
-            {
-                await Task.Delay(10);
-            }
-            Assert.True(condition());
-        }
+        Task<Q> open(string id) => Ui(() => h.OpenVideo(new YouTubeEntry { ID = id, Title = id }, Q.Q720p, TimeSpan.Zero));
 
         [Fact]
         public async Task PlaysInThePage()
@@ -65,25 +45,25 @@ namespace Playback.Tests
             Assert.Equal((S.Playing, Q.Q720p), (h.State, h.CurrentQuality));
             Assert.Equal(new[] { Q.Q1080p, Q.Q720p, Q.Q360p }, h.AvailableQualities);
             Assert.Equal(new[] { .25f, .5f, .75f, 1, 1.25f, 1.5f, 1.75f, 2 }, h.SupportedPlaybackRates);
-            await until(() => h.Duration == TimeSpan.FromSeconds(212) && h.Position > TimeSpan.Zero);
+            await Until(() => h.Duration == TimeSpan.FromSeconds(212) && h.Position > TimeSpan.Zero);
 
-            Assert.Equal(Q.Q360p, await ui(async () =>
+            Assert.Equal(Q.Q360p, await Ui(async () =>
             {
                 await h.Pause();
                 h.Volume = .25;
                 h.PlaybackRate = 1.5;
                 return await h.ChangeQuality(Q.Q360p, true);
             }));
-            await until(() => h.State == S.Paused && h.PlaybackRate == 1.5 && h.CurrentQuality == Q.Q360p);
+            await Until(() => h.State == S.Paused && h.PlaybackRate == 1.5 && h.CurrentQuality == Q.Q360p);
             Assert.Equal("3 25 1.5 large", await js("[player.getPlayerState(), player.getVolume(), player.getPlaybackRate(), player.getPlaybackQuality()].join(' ')"));
 
-            await ui(async () => { await h.Stop(); return 0; });
-            await until(() => h.State == S.NotPrepared);
+            await Ui(h.Stop);
+            await Until(() => h.State == S.NotPrepared);
             Assert.Equal(TimeSpan.Zero, await h.GetPosition());
-            await ui(async () => { h.Position = TimeSpan.FromSeconds(211); await h.Play(); return 0; });
-            await until(() => h.State == S.Playing);
+            await Ui(async () => { h.Position = TimeSpan.FromSeconds(211); await h.Play(); });
+            await Until(() => h.State == S.Playing);
             Assert.InRange((await h.GetPosition()).TotalSeconds, 211, 212);
-            await until(() => ended == 1 && h.State == S.Ended);
+            await Until(() => ended == 1 && h.State == S.Ended);
 
             Assert.Contains("not found", (await Assert.ThrowsAsync<NonCriticalVideoHandlerException>(() => open("tvxMissing9"))).Message);
             Assert.Contains("embedded", (await Assert.ThrowsAsync<NonCriticalVideoHandlerException>(() => open("tvxNoInfo04"))).Message);
@@ -100,10 +80,10 @@ namespace Playback.Tests
             Task<string> stall = null;
             page.NavigationCompleted += (s, e) => stall = js("onYouTubeIframeAPIReady = null");
             var opening = open("tvxSample01");
-            await until(() => stall != null);
+            await Until(() => stall != null);
             await stall;
             // Commands before the player exists do nothing.
-            await ui(async () => { await h.Play(); return 0; });
+            await Ui(h.Play);
             await js($"notify('Error?Value={code}')");
             await Task.WhenAny(opening, Task.Delay(300));
             Assert.Equal((expected != null, expected), (opening.IsCompleted, opening.Exception?.InnerException.GetType()));
@@ -136,7 +116,7 @@ namespace Playback.Tests
             foreach (var (q, name) in new[] { (Q.Q144p, "small"), (Q.Q240p, "medium"), (Q.Q360p, "large"), (Q.Q720p60fps, "hd720"), (Q.Q1080p60fps, "hd1080"), (Q.Q1440p, "highres"), (Q.Q3072p, "highres"), (Q.Q480p, ""), (Q.Audio, "") })
             {
                 await js("sent = ''");
-                Assert.Equal(name == "" ? null : q, await ui(() => h.ChangeQuality(q, false)));
+                Assert.Equal(name == "" ? null : q, await Ui(() => h.ChangeQuality(q, false)));
                 Assert.Equal(name, await js("sent"));
             }
         }
@@ -146,7 +126,7 @@ namespace Playback.Tests
         {
             await open("tvxSample01");
             await js("GetPlaybackRates = function () { return '0.5,x,2' }; notify('PlayerReady')");
-            await until(() => h.SupportedPlaybackRates.Length == 3);
+            await Until(() => h.SupportedPlaybackRates.Length == 3);
             Assert.Equal(new[] { .5f, 1, 2 }, h.SupportedPlaybackRates);
         }
     }

@@ -459,7 +459,7 @@ namespace myTube.Playback.Handlers
             this.attemptedQuality = quality;
             this.attemptedEntry = entry;
 
-            openTCS = new TaskCompletionSource<YouTubeQuality>();
+            openTCS = new TaskCompletionSource<YouTubeQuality>(TaskCreationOptions.RunContinuationsAsynchronously);
 
             URLConstructor uc = new URLConstructor("ms-appx-web:///HTML/PlayerPage.html");
             uc["videoId"] = entry.ID;

@@ -67,6 +67,19 @@ namespace Playback.Tests
 
             Assert.Contains("not found", (await Assert.ThrowsAsync<NonCriticalVideoHandlerException>(() => open("tvxMissing9"))).Message);
             Assert.Contains("embedded", (await Assert.ThrowsAsync<NonCriticalVideoHandlerException>(() => open("tvxNoInfo04"))).Message);
+
+            // An open started as the previous one ends, whether it opened or failed, completes with its own entry.
+            Assert.Equal(Q.Q720p, await Ui(async () =>
+            {
+                await h.OpenVideo(new YouTubeEntry { ID = "tvxVevo0002" }, Q.Q360p, TimeSpan.Zero);
+                return await h.OpenVideo(new YouTubeEntry { ID = "tvxSample01" }, Q.Q720p, TimeSpan.Zero);
+            }));
+            Assert.Equal(Q.Q360p, await Ui(async () =>
+            {
+                try { await h.OpenVideo(new YouTubeEntry { ID = "tvxNoInfo04" }, Q.Q720p, TimeSpan.Zero); } catch (NonCriticalVideoHandlerException) { }
+                return await h.OpenVideo(new YouTubeEntry { ID = "tvxVevo0002" }, Q.Q360p, TimeSpan.Zero);
+            }));
+            Assert.Equal(("tvxVevo0002", Q.Q360p), (h.CurrentEntry.ID, h.CurrentQuality));
         }
 
         [Theory]

@@ -1,5 +1,7 @@
+using System;
 using System.Net;
 using System.Text;
+using Telvimex.Helpers;
 using Windows.Media.Streaming.Adaptive;
 
 namespace myTube.Playback.Helpers
@@ -45,14 +47,23 @@ namespace myTube.Playback.Helpers
 				}
 
 				var xml = c.Request.Url.AbsolutePath == "/manifest.xml" ? currentManifest?.ToXml().ToString() : null;
-				c.Response.StatusCode = xml == null ? 404 : 200;
-				if (xml != null)
+				try
 				{
-					c.Response.ContentType = "application/dash+xml";
-					var b = Encoding.UTF8.GetBytes(xml);
-					await c.Response.OutputStream.WriteAsync(b, 0, b.Length);
+					c.Response.StatusCode = xml == null ? 404 : 200;
+					if (xml != null)
+					{
+						c.Response.ContentType = "application/dash+xml";
+						var b = Encoding.UTF8.GetBytes(xml);
+						await c.Response.OutputStream.WriteAsync(b, 0, b.Length);
+					}
+					c.Response.Close();
 				}
-				c.Response.Close();
+				catch (Exception ex)
+				{
+					// A client that dropped its connection ends its own request only.
+					Helper.Write(Tag, "Manifest request failed: " + ex.Message);
+					c.Response.Abort();
+				}
 			}
 		}
 	}

@@ -166,6 +166,12 @@ public class DashTests
         {
             Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(url)).StatusCode);
             var m = await p.GetManifest(info, video, audio);
+            // Clients that hang up before the answer end their own requests only.
+            for (var i = 0; i < 3; i++)
+            {
+                using var dropped = new System.Net.Sockets.TcpClient("127.0.0.1", 47241) { LingerState = new System.Net.Sockets.LingerOption(true, 0) };
+                dropped.GetStream().Write("GET /manifest.xml HTTP/1.1\r\nHost: 127.0.0.1:47241\r\n\r\n"u8);
+            }
             Assert.Equal(m.ToXml().ToString(), await http.GetStringAsync(url));
         }
         finally

@@ -567,9 +567,9 @@ namespace myTube.Playback.Handlers
                 {
                     Helper.Write(Tag, "Video requires audio stream. Will attempt to create dash manifest.");
                     createUriSource = true;
-                    // The adaptive path needs the setting on (the default), an MP4 stream and an
+                    // The adaptive path needs the setting on (the default), a video-only MP4 stream and an
                     // index range longer than one byte.
-                    if(Settings.UseAdaptiveMediaSource.GetValueOrDefault(true)  && urlInfo.Encoding == MediaEncoding.MP4 && urlInfo.IndexRange != null && urlInfo.IndexRange.Value.Length > (long)1)
+                    if(Settings.UseAdaptiveMediaSource.GetValueOrDefault(true)  && urlInfo.Encoding == MediaEncoding.Video0TrackMP4 && urlInfo.IndexRange != null && urlInfo.IndexRange.Value.Length > (long)1)
                     {
                         try
                         {

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using myTube.Playback;
 using myTube.Playback.Handlers;
+using myTube.Playback.Helpers;
 using Telvimex.Helpers;
 using TelvimexTube;
 using Windows.Media.Casting;
@@ -144,16 +145,23 @@ public class MediaElementHandlerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ChangeQuality_ResumesAtThePosition()
+    public async Task ChangeQuality_ToVideoOnly_PlaysAdaptiveSourceAtThePosition()
     {
         var h = await Host();
         await Ui(() => h.OpenVideo(Sample, Q.Q360p, TimeSpan.FromSeconds(60)));
         await Until(() => h.State == S.Playing);
         Q? changed = null;
         h.QualityChanged += (s, e) => changed = e.NewQuality;
-        Assert.Equal(Q.Q720p, await Ui(() => h.ChangeQuality(Q.Q720p, true)));
+        var skip = TestHost.Server.Requests.Count;
+        Assert.Equal(Q.Q480p, await Ui(() => h.ChangeQuality(Q.Q480p, true)));
         await Until(() => h.State == S.Playing && h.Position >= TimeSpan.FromSeconds(60));
-        Assert.Equal(Q.Q720p, changed);
+        Assert.Equal(Q.Q480p, changed);
+        // The video-only stream and its DASH audio play in the video element through one adaptive source.
+        var provider = (DashManifestProvider)typeof(MediaElementHandler).GetField("provider", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(h);
+        Assert.NotNull(provider.CurrentSource);
+        Assert.Null(Elements().audio.Source);
+        // Each stream: its index for the manifest, then its initialization and first segment.
+        Assert.Equal((3, 3), (TestHost.Server.Requests.Skip(skip).Count(r => r.Contains("itag=135")), TestHost.Server.Requests.Skip(skip).Count(r => r.Contains("itag=140"))));
     }
 
     [Fact]

@@ -212,7 +212,8 @@ namespace myTube.Playback.Handlers
         /// <summary>Loads the entry and starts it; the result is the quality that opened.</summary>
         protected abstract Task<YouTubeQuality> OpenVideoOverride(YouTubeEntry entry, YouTubeQuality quality, TimeSpan seekToOnOpen);
 
-        /// <summary>Changes the quality of the open media (with setAsRequested, also RequestedQuality); null when nothing changed.</summary>
+        /// <summary>Changes the quality of the open media (with setAsRequested, also RequestedQuality); null when nothing
+        /// changed, and then the current quality is reported again so a menu shows what plays.</summary>
         public async Task<YouTubeQuality?> ChangeQuality(YouTubeQuality quality, bool setAsRequested)
         {
             var result = await ChangeQualityOverride(quality);
@@ -222,6 +223,8 @@ namespace myTube.Playback.Handlers
                     RequestedQuality = quality;
                 await ReportNewQuality(result.Value);
             }
+            else
+                await ReportNewQuality(CurrentQuality);
             return result;
         }
 
@@ -575,7 +578,11 @@ namespace myTube.Playback.Handlers
             Helper.Write(Tag, $"Cancelling casting to {device.Name}");
             VideoCastingDevice = null;
             await DeregisterCastingDeviceOverride(device);
-            await reopen();
+            // A casting connection reports its errors off the UI thread; the elements are reopened on it.
+            if (Dispatcher != null && !Dispatcher.HasThreadAccess)
+                await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => reopen());
+            else
+                await reopen();
         }
 
         private async Task reopen()

@@ -203,15 +203,4 @@ public class MediaElementHandlerTests : IAsyncLifetime
         Assert.Equal(CastingConnectionState.Disconnected, c.State);
         Assert.Null(Conn(h));
     }
-
-    [Fact]
-    public async Task Casting_DeviceError_CancelsCasting()
-    {
-        var h = await Host();
-        CastingDevice.AddHostDevice("dlna-bad", "Broken TV").FailsOnCast = true;
-        await Ui(() => h.OpenVideo(Sample, Q.Q720p, Zero));
-        var device = (await Ui(() => h.FindCastingDevices())).Single(d => d.Id == "dlna-bad");
-        await Ui(() => h.CastToDevice(device));
-        await Until(() => h.VideoCastingDevice == null && Conn(h) == null && h.State == S.Playing);
-    }
 }

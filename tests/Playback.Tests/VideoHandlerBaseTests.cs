@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using myTube.Playback;
 using myTube.Playback.Handlers;
 using TelvimexTube;
 using Windows.Media;
+using Windows.Media.Casting;
 using Windows.System.Profile;
 using Windows.UI.Xaml;
 using Xunit;
@@ -103,10 +105,9 @@ public class VideoHandlerBaseTests
         });
 
     [Fact]
-    public Task ChangeQualityNullChangesNothing() => Run(new MediaPlayerHandler(), async h =>
+    public Task RefusedQualityChangesNothingAndTheMenuShowsWhatPlays() => Run(new MediaPlayerHandler(), async h =>
     {
-        var changed = 0;
-        h.QualityChanged += (s, e) => changed++;
+        var menu = ((myTubeHandlerContainer)Window.Current.Content).Menus[0];
         await h.OpenVideo(E(), Q, TimeSpan.Zero);
         var family = AnalyticsInfo.VersionInfo.DeviceFamily;
         // Audio is refused without background audio, which an Xbox with multi-process background audio lacks.
@@ -114,6 +115,7 @@ public class VideoHandlerBaseTests
         SharedSettings.XboxMultiProcessBackgroundAudio = true;
         try
         {
+            await menu.ClickItem(menu.Items.First(i => (YouTubeQuality)i.Tag == YouTubeQuality.Audio));
             Assert.Null(await h.ChangeQuality(YouTubeQuality.Audio, true));
         }
         finally
@@ -121,7 +123,21 @@ public class VideoHandlerBaseTests
             AnalyticsInfo.VersionInfo.DeviceFamily = family;
             SharedSettings.XboxMultiProcessBackgroundAudio = false;
         }
-        Assert.Equal((Q, Q, 0), (h.CurrentQuality, h.RequestedQuality, changed));
+        Assert.Equal((Q, Q, Q), (h.CurrentQuality, h.RequestedQuality, (YouTubeQuality)menu.Items.Single(i => i.Selected).Tag));
+    });
+
+    [Fact]
+    public Task CastingDeviceErrorReopensOnTheUiThread() => Run(new MediaElementHandler(), async h =>
+    {
+        CastingDevice.AddHostDevice("dlna-bad", "Broken TV").FailsOnCast = true;
+        await h.OpenVideo(E(), Q, TimeSpan.Zero);
+        var device = (await h.FindCastingDevices()).Single(d => d.Id == "dlna-bad");
+        var opened = new List<bool>();
+        h.MediaOpened += (s, e) => opened.Add(Window.Current.Dispatcher.HasThreadAccess);
+        await h.CastToDevice(device);
+        // Opened once on the device, then here again once the device reports its error.
+        await Until(() => h.VideoCastingDevice == null && opened.Count == 2 && h.State == VideoHandlerState.Playing);
+        Assert.Equal(new[] { true, true }, opened);
     });
 
     class Probe : MediaPlayerHandler

@@ -71,6 +71,7 @@ namespace Windows.Media.Streaming.Adaptive
         sealed class Representation
         {
             public uint Bandwidth, Width, Height;
+            public double FrameRate;
             public Uri Url;
             public ulong[] Init, First;
         }
@@ -111,6 +112,7 @@ namespace Windows.Media.Streaming.Adaptive
                         Bandwidth = UInt(r, set, "bandwidth"),
                         Width = UInt(r, set, "width"),
                         Height = UInt(r, set, "height"),
+                        FrameRate = (double?)r.Attribute("frameRate") ?? (double?)set.Attribute("frameRate") ?? 0,
                         Url = (r.Element(Ns + "BaseURL") ?? set.Element(Ns + "BaseURL")) is XElement b ? new Uri(baseUri, b.Value.Trim()) : null,
                         Init = Range(r.Descendants(Ns + "Initialization").FirstOrDefault()?.Attribute("range")),
                         First = Range(r.Descendants(Ns + "SegmentURL").FirstOrDefault()?.Attribute("mediaRange")),
@@ -136,18 +138,24 @@ namespace Windows.Media.Streaming.Adaptive
             return p == null ? null : new[] { ulong.Parse(p[0]), ulong.Parse(p[1]) - ulong.Parse(p[0]) + 1 };
         }
 
-        /// <summary>Downloads each set's chosen representation (InitialBitrate's, else the first): duration and natural size.</summary>
-        internal async Task<(TimeSpan, uint, uint)> OpenAsync()
+        /// <summary>Downloads each set's chosen representation (InitialBitrate's, else the first): duration, natural size
+        /// and frame rate. One without initialization and segment ranges is opened as a plain URI: its first byte.</summary>
+        internal async Task<(TimeSpan, uint, uint, double)> OpenAsync()
         {
             var clock = Stopwatch.StartNew();
             ulong bytes = 0;
             uint rate = 0, width = 0, height = 0;
+            double fps = 0;
             foreach (var set in sets)
             {
                 var r = set.FirstOrDefault(x => x.Bandwidth == InitialBitrate) ?? set[0];
                 rate += r.Bandwidth;
                 if (r.Width > 0)
                     (width, height) = (r.Width, r.Height);
+                if (r.FrameRate > 0)
+                    fps = r.FrameRate;
+                if (r.Init == null && r.First == null)
+                    bytes += (ulong)(await MediaEngine.Fetch(r.Url, 0, 1)).Length;
                 if (r.Init != null)
                     bytes += await Download(r.Url, r.Init);
                 if (r.First != null)
@@ -155,7 +163,7 @@ namespace Windows.Media.Streaming.Adaptive
             }
             CurrentPlaybackBitrate = rate;
             InboundBitsPerSecond = (ulong)(bytes * 8 / Math.Max(clock.Elapsed.TotalSeconds, 0.001));
-            return (duration, width, height);
+            return (duration, width, height, fps);
         }
 
         async Task<ulong> Download(Uri uri, ulong[] range)

@@ -91,6 +91,8 @@ namespace Windows.Media
         public TimeSpan Duration { get; private set; }
         public uint Width { get; private set; }
         public uint Height { get; private set; }
+        /// <summary>Frames per second of what plays; 0 when the source does not tell.</summary>
+        public double FrameRate { get; private set; }
         public bool AutoPlay { get; set; }
 
         public TimeSpan Position
@@ -212,7 +214,7 @@ namespace Windows.Media
                 Task.Run(async () =>
                 {
                     Exception error = null;
-                    (TimeSpan, uint, uint) r = default;
+                    (TimeSpan, uint, uint, double) r = default;
                     try { r = await OpenAsync(source); }
                     catch (Exception e) { error = e; }
                     lock (gate)
@@ -225,7 +227,7 @@ namespace Windows.Media
                             Raise(MediaEvent.Failed, error);
                             return;
                         }
-                        (Duration, Width, Height) = r;
+                        (Duration, Width, Height, FrameRate) = r;
                         clock.Restart();
                         SetState(playAfterOpen ? Playing : Paused);
                         ScheduleEnd();
@@ -234,7 +236,7 @@ namespace Windows.Media
                 });
         }
 
-        static async Task<(TimeSpan, uint, uint)> OpenAsync(object source)
+        static async Task<(TimeSpan, uint, uint, double)> OpenAsync(object source)
         {
             switch (source)
             {
@@ -249,10 +251,10 @@ namespace Windows.Media
                 case Uri uri when uri.IsFile:
                     if (!File.Exists(uri.LocalPath))
                         throw new FileNotFoundException("The system cannot find the file specified.", uri.LocalPath);
-                    return (Dur(uri), 0, 0);
+                    return (Dur(uri), 0, 0, 0);
                 case Uri uri when uri.Scheme == "http" || uri.Scheme == "https":
                     await Fetch(uri, 0, 1);
-                    return (Dur(uri), 0, 0);
+                    return (Dur(uri), 0, 0, 0);
                 default:
                     throw new NotSupportedException("Unsupported media source: " + source);
             }

@@ -126,7 +126,7 @@ namespace Windows.Media.Playback
         void Step(int frames)
         {
             engine.Pause();
-            engine.Position += TimeSpan.FromSeconds(frames / 30.0);
+            engine.Position += TimeSpan.FromSeconds(frames / (engine.FrameRate > 0 ? engine.FrameRate : 30));
         }
 
         public MediaPlayerSurface GetSurface(Compositor compositor) => new MediaPlayerSurface(this);

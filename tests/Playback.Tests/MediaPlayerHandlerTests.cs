@@ -137,6 +137,13 @@ namespace Playback.Tests
             Assert.Null(player("audioPlayer"));
             h.SetSize(new Size(1280, 720));
             Assert.Equal(1, logged("Canvas size set to"));
+
+            // A preloaded info whose 1080p stream the site refuses: each attempt fails its open, the third faults it.
+            var stale = await new VideoInfoLoader().LoadInfo(Sample, false, false);
+            stale.GetVideoUrlInfo(Q.Q1080p).Url["id"] = "tvxGone";
+            h.PreloadVideo(Sample, stale);
+            await Assert.ThrowsAsync<System.Net.Http.HttpRequestException>(() => open(Sample, Q.Q1080p));
+            Assert.Equal(3, logged("Playback exception, attempt"));
         }
 
         [Fact]
@@ -283,14 +290,21 @@ namespace Playback.Tests
         [Fact]
         public async Task StepsStretchVolumeRateStatusAndCaptions()
         {
-            Settings.UseAdaptiveMediaSource = false;
             await host(element: true);
             var element = Telvimex.Helpers.Helper.FindChildren<MediaPlayerElement>(container).Single();
             Assert.Same(player(), element.MediaPlayer);
+            // Through its DASH manifest a 60 fps stream steps by its frame rate; a plain stream by 30 fps.
+            await open(Sample, Q.Q1080p60fps, 10);
+            await Ui(h.Pause);
+            var at = h.Position;
+            await h.NextFrame(4);
+            await h.NextFrame(-1);
+            Assert.Equal(0.05, (h.Position - at).TotalSeconds, 3);
+            Settings.UseAdaptiveMediaSource = false;
             await open(Sample, Q.Q1080p, 10);
             var audio = player("audioPlayer");
             await Ui(h.Pause);
-            var at = h.Position;
+            at = h.Position;
             await h.NextFrame(6);
             await h.NextFrame(-3);
             Assert.Equal(0.1, (h.Position - at).TotalSeconds, 3);

@@ -161,7 +161,8 @@ public class MediaElementHandlerTests : IAsyncLifetime
         Assert.NotNull(provider.CurrentSource);
         Assert.Null(Elements().audio.Source);
         // Each stream: its index for the manifest, then its initialization and first segment.
-        Assert.Equal((3, 3), (TestHost.Server.Requests.Skip(skip).Count(r => r.Contains("itag=135")), TestHost.Server.Requests.Skip(skip).Count(r => r.Contains("itag=140"))));
+        var fetched = TestHost.Server.Requests.Skip(skip).ToArray();
+        Assert.Equal((3, 3), (fetched.Count(r => r.Contains("itag=135")), fetched.Count(r => r.Contains("itag=140"))));
     }
 
     [Fact]

@@ -6,6 +6,7 @@ using Telvimex.Networking;
 using TelvimexTube;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text;
@@ -166,7 +167,7 @@ namespace myTube.Playback.Helpers
 			const string durKey = "dur";
 			// The "dur" value of the first url, when it parses as seconds, replaces the entry's
 			// duration, because it describes the stream itself.
-			if (urls.Length > 0 && urls[0].Url.ContainsKey(durKey) && double.TryParse(urls[0].Url[durKey], out var d))
+			if (urls.Length > 0 && urls[0].Url.ContainsKey(durKey) && double.TryParse(urls[0].Url[durKey], NumberStyles.Float, CultureInfo.InvariantCulture, out var d))
 			{
 				duration = TimeSpan.FromSeconds(d);
 			}
@@ -353,8 +354,9 @@ namespace myTube.Playback.Helpers
 					try
 					{
 						// Only the headers are awaited, so the body can stream to the media source
-						// instead of being buffered first.
-						using (var response = await client.SendRequestAsync(request, HttpCompletionOption.ResponseHeadersRead))
+						// instead of being buffered first. It is not disposed here: that would close the
+						// stream the media source reads after this handler returns.
+						var response = await client.SendRequestAsync(request, HttpCompletionOption.ResponseHeadersRead);
 						{
 							// On failure or exception the result is left unset, which leaves the
 							// download to the media source itself.

@@ -82,8 +82,8 @@ namespace Windows.Web.Http
         }
         public HttpContentHeaderCollection Headers { get; } = new HttpContentHeaderCollection();
         public async Task<IBuffer> ReadAsBufferAsync() => (await inner.ReadAsByteArrayAsync()).AsBuffer();
-        /// <summary>Buffered, so the stream stays readable after the response is disposed (as the platform's does).</summary>
-        public async Task<IInputStream> ReadAsInputStreamAsync() => new global::System.IO.MemoryStream(await inner.ReadAsByteArrayAsync()).AsInputStream();
+        /// <summary>The response's own stream: disposing the response closes it, as on the platform.</summary>
+        public async Task<IInputStream> ReadAsInputStreamAsync() => (await inner.ReadAsStreamAsync()).AsInputStream();
         public Task<string> ReadAsStringAsync() => inner.ReadAsStringAsync();
         public void Dispose() => inner.Dispose();
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices.WindowsRuntime;
@@ -31,6 +32,8 @@ public class DashTests
     {
         var (info, video, audio) = await Streams();
         using var p = new DashManifestProvider();
+        // With a decimal comma, the stream's "dur" of "212.000" still reads as seconds.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         var m = await p.GetManifest(info, video, audio);
 
         Assert.Equal(TimeSpan.FromSeconds(212), m.MediaPresentationDuration);
@@ -149,7 +152,8 @@ public class DashTests
             Assert.True(m.Success, log.ToString());
             return double.Parse(m.Groups[1].Value) * (m.Groups[2].Value == "MB" ? 1e6 : m.Groups[2].Value == "KB" ? 1e3 : 1) * 8;
         }
-        Assert.True(p.CurrentSource.CurrentPlaybackBitrate > 0);
+        // The segments' bytes arrive through the provider's streams.
+        Assert.True(p.CurrentSource.CurrentPlaybackBitrate > 0 && p.CurrentSource.InboundBitsPerSecond > 0);
         Assert.InRange(bits("Media file bitrate"), p.CurrentSource.CurrentPlaybackBitrate * 0.99, p.CurrentSource.CurrentPlaybackBitrate * 1.01);
         Assert.InRange(bits("Media download rate"), p.CurrentSource.InboundBitsPerSecond * 0.99, p.CurrentSource.InboundBitsPerSecond * 1.01);
     }

@@ -1081,8 +1081,8 @@ namespace myTube.Playback.Handlers
         private async void tryNext(Exception ex)
         {
             // tries is reset to 0 by a successful open and by OpenVideoOverride. After
-            // OpenVideoRetryCount failures (3 when unset), the pending open task faults with the
-            // last exception.
+            // OpenVideoRetryCount failures (3 when unset), the pending open or quality change task
+            // faults with the last exception.
             tries++;
             Helper.Write(Tag, $"Playback exception, attempt {tries}: {ex}");
             if (tries >= (Settings.OpenVideoRetryCount ?? 3))
@@ -1092,6 +1092,7 @@ namespace myTube.Playback.Handlers
                 {
                     tcs.TrySetException(ex);
                 }
+                qualityTcs?.TrySetException(ex);
                 State = VideoHandlerState.Closed;
 
                 return;
@@ -1395,9 +1396,8 @@ namespace myTube.Playback.Handlers
                      */
                     this.quality = info.HighestQuality(quality);
 
-                    // This uses the requested quality, which may still be higher than this.quality
-                    // after the HighestQuality downgrade above.
-                    VideoUrlInfo video = info.GetVideoUrlInfo(quality);
+                    // The downgraded quality, which the info has.
+                    VideoUrlInfo video = info.GetVideoUrlInfo(this.quality);
 
                     if (video == null)
                     {

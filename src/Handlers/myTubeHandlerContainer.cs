@@ -316,6 +316,14 @@ namespace myTube.Playback.Handlers
                     // is completed in every case.
                     args.Handled = true;
                 }
+                catch (Exception)
+                {
+                    // A failed change puts the selection back on the quality that played.
+                    if (currentHandler != null)
+                    {
+                        setCurrentQualityButton(currentHandler.CurrentQuality);
+                    }
+                }
                 finally
                 {
                     deferral.Complete();
@@ -325,7 +333,7 @@ namespace myTube.Playback.Handlers
 
         /// <summary>
         /// Swaps the hosted player. Passing the handler already hosted does nothing. Passing null
-        /// only deregisters the old handler.
+        /// deregisters the old handler and leaves none.
         /// </summary>
         public async Task SetCurrentVideoHandler(IVideoHandler videoHandler)
         {
@@ -346,6 +354,7 @@ namespace myTube.Playback.Handlers
                     currentHandler.ThumbnailChanged -= VideoHandler_ThumbnailChanged;
                     await currentHandler.Deregister();
                     CurrentVideoHandler.ClearExpiredPreloadedVideos();
+                    currentHandler = null;
                 }
 
                 if (videoHandler != null)
@@ -577,12 +586,12 @@ namespace myTube.Playback.Handlers
         }
 
         /// <summary>
-        /// A null list leaves visibility unchanged. Needs qualityMenu, which is built in
+        /// A null list leaves visibility unchanged, and so does a menu not yet built in
         /// RegisterOverride. Items whose Tag is not a YouTubeQuality are skipped.
         /// </summary>
         private void setAvailableQualityButtons(IEnumerable<YouTubeQuality> qualities)
         {
-            if (qualities != null)
+            if (qualities != null && qualityMenu != null)
             {
                 // Set available quality buttons
                 foreach (var qb in this.qualityMenu.Items)
@@ -595,13 +604,13 @@ namespace myTube.Playback.Handlers
             }
         }
         /// <summary>
-        /// Selects every item whose tag equals quality and clears the rest. Needs qualityMenu to
-        /// exist.
+        /// Selects every item whose tag equals quality and clears the rest; nothing before the
+        /// menu is built.
         /// </summary>
         private void setCurrentQualityButton(YouTubeQuality quality)
         {
             // Set current quality button
-            foreach (var qb in this.qualityMenu.Items)
+            foreach (var qb in this.qualityMenu?.Items ?? Enumerable.Empty<MediaHandlerMenuItem>())
             {
                 if (qb.Tag is YouTubeQuality tag)
                 {

@@ -118,6 +118,26 @@ public class ContainerTests
         await Task.WhenAll(c.Play(), c.Pause(), c.Stop(), c.Next(), c.Previous(), c.FrameByFrame(1));
         Assert.Equal((TimeSpan.Zero, TimeSpan.Zero, S.Closed), (c.Position, c.Duration, c.CurrentState));
         Assert.False(await c.Menus[0].ClickItem(Item(c, Q.Q360p)));
+
+        // A handler taken away is no longer reached.
+        var h = new MediaPlayerHandler();
+        await c.SetCurrentVideoHandler(h);
+        await h.OpenVideo(E(), Q.Q360p, TimeSpan.Zero);
+        await c.SetCurrentVideoHandler(null);
+        Assert.Null(c.CurrentVideoHandler);
+        Assert.Equal(TimeSpan.Zero, c.Duration);
+    });
+
+    [Fact]
+    public Task HandlerSetBeforeRegister_MenuFollowsItOnceRegistered() => Ui(async () =>
+    {
+        var c = new myTubeHandlerContainer();
+        var h = new MediaPlayerHandler();
+        await c.SetCurrentVideoHandler(h);
+        await c.Register();
+        await h.OpenVideo(E(), Q.Q360p, TimeSpan.Zero);
+        await Until(() => c.GetFocusMenuItem() == Item(c, Q.Q360p));
+        await c.Deregister();
     });
 
     [Fact]
@@ -132,6 +152,13 @@ public class ContainerTests
         await Until(() => c.GetFocusMenuItem() == Item(c, Q.Q480p));
         Assert.True(await c.Menus[0].ClickItem(Item(c, Q.Q360p)));
         Assert.Equal((Q.Q360p, Q.Q360p), (h.CurrentQuality, h.RequestedQuality));
+        Assert.Same(Item(c, Q.Q360p), c.GetFocusMenuItem());
+
+        // A change whose every attempt fails ends the click unhandled, with the menu back on what played.
+        var stale = await new VideoInfoLoader().LoadInfo("tvxSample01", false, false);
+        stale.GetVideoUrlInfo(Q.Q1080p).Url["id"] = "tvxGone";
+        h.PreloadVideo("tvxSample01", stale);
+        Assert.Equal("", await Unhandled(async () => Assert.False(await c.Menus[0].ClickItem(Item(c, Q.Q1080p)).WaitAsync(TimeSpan.FromSeconds(10)))));
         Assert.Same(Item(c, Q.Q360p), c.GetFocusMenuItem());
     });
 

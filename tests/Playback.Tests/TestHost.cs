@@ -52,6 +52,24 @@ public static class TestHost
         Assert.True(condition());
     }
 
+    /// <summary>Runs f and returns what escaped to the UI thread meanwhile (the platform would end the app there).</summary>
+    public static async Task<string> Unhandled(Func<Task> f)
+    {
+        var error = Console.Error;
+        var escaped = new StringWriter();
+        Console.SetError(escaped);
+        try
+        {
+            await f();
+            await Task.Delay(200);
+        }
+        finally
+        {
+            Console.SetError(error);
+        }
+        return escaped.ToString();
+    }
+
     /// <summary>Hosts the handler in a fresh container laid out at 1280x720, as the app does. Call on the UI thread.</summary>
     public static async Task<myTubeHandlerContainer> HostAsync(IVideoHandler handler)
     {

@@ -208,7 +208,7 @@ namespace myTube.Playback.Handlers
             set
             {
                 if (WebView != null && onVideoPage)
-                    WebView.InvokeScriptAsync("Seek", new string[] { value.TotalSeconds.ToString() });
+                    WebView.InvokeScriptAsync("Seek", new string[] { value.TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture) });
             }
         }
 
@@ -465,7 +465,7 @@ namespace myTube.Playback.Handlers
             uc["videoId"] = entry.ID;
             uc["quality"] = qualityToString(quality);
             // The player expects volume in the range 0 to 100, so 0.75 becomes "75".
-            uc["volume"] = (Volume * 100).ToString();
+            uc["volume"] = (Volume * 100).ToString(System.Globalization.CultureInfo.InvariantCulture);
 
             var req = new HttpRequestMessage();
 
@@ -573,19 +573,26 @@ namespace myTube.Playback.Handlers
         protected override void VolumeChanged(double volume)
         {
             if (onVideoPage)
-                WebView.InvokeScriptAsync("SetVolume", new string[] { (volume * 100).ToString() });
+                WebView.InvokeScriptAsync("SetVolume", new string[] { (volume * 100).ToString(System.Globalization.CultureInfo.InvariantCulture) });
         }
 
         public override bool SupportsBackgroundAudio { get => Telvimex.Helpers.ApiInformationHelper.IsAnniversaryUpdate(); protected set { } }
 
         /// <summary>
-        /// The base rate is updated only after the script call succeeds; if it throws, the stored
-        /// rate stays unchanged.
+        /// The base rate is updated only after the script call succeeds; before the page loads, or
+        /// if the call throws, the stored rate stays unchanged.
         /// </summary>
         protected override async void SetPlaybackRate(float rate)
         {
-            await WebView.InvokeScriptAsync("SetPlaybackRate", new string[] { rate.ToString() });
-            base.SetPlaybackRate(rate);
+            if (onVideoPage)
+            {
+                try
+                {
+                    await WebView.InvokeScriptAsync("SetPlaybackRate", new string[] { rate.ToString(System.Globalization.CultureInfo.InvariantCulture) });
+                    base.SetPlaybackRate(rate);
+                }
+                catch { }
+            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using myTube.Playback.Handlers;
@@ -41,28 +42,32 @@ namespace Playback.Tests
         {
             var ended = 0;
             h.MediaEnded += (s, e) => ended++;
+            // A rate set before the page is there is not sent.
+            Assert.Equal("", await Unhandled(() => Ui(async () => h.PlaybackRate = 2)));
             Assert.Equal(Q.Q720p, await open("tvxSample01"));
             Assert.Equal((S.Playing, Q.Q720p), (h.State, h.CurrentQuality));
             Assert.Equal(new[] { Q.Q1080p, Q.Q720p, Q.Q360p }, h.AvailableQualities);
             Assert.Equal(new[] { .25f, .5f, .75f, 1, 1.25f, 1.5f, 1.75f, 2 }, h.SupportedPlaybackRates);
             await Until(() => h.Duration == TimeSpan.FromSeconds(212) && h.Position > TimeSpan.Zero);
 
+            // Numbers reach the page in invariant form, whatever the culture.
             Assert.Equal(Q.Q360p, await Ui(async () =>
             {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
                 await h.Pause();
-                h.Volume = .25;
+                h.Volume = .125;
                 h.PlaybackRate = 1.5;
                 return await h.ChangeQuality(Q.Q360p, true);
             }));
             await Until(() => h.State == S.Paused && h.PlaybackRate == 1.5 && h.CurrentQuality == Q.Q360p);
-            Assert.Equal("3 25 1.5 large", await js("[player.getPlayerState(), player.getVolume(), player.getPlaybackRate(), player.getPlaybackQuality()].join(' ')"));
+            Assert.Equal("3 12.5 1.5 large", await js("[player.getPlayerState(), player.getVolume(), player.getPlaybackRate(), player.getPlaybackQuality()].join(' ')"));
 
             await Ui(h.Stop);
             await Until(() => h.State == S.NotPrepared);
             Assert.Equal(TimeSpan.Zero, await h.GetPosition());
-            await Ui(async () => { h.Position = TimeSpan.FromSeconds(211); await h.Play(); });
+            await Ui(async () => { CultureInfo.CurrentCulture = new CultureInfo("de-DE"); h.Position = TimeSpan.FromSeconds(211.5); await h.Play(); });
             await Until(() => h.State == S.Playing);
-            Assert.InRange((await h.GetPosition()).TotalSeconds, 211, 212);
+            Assert.InRange((await h.GetPosition()).TotalSeconds, 211.5, 212);
             await Until(() => ended == 1 && h.State == S.Ended);
 
             Assert.Contains("not found", (await Assert.ThrowsAsync<NonCriticalVideoHandlerException>(() => open("tvxMissing9"))).Message);
@@ -76,10 +81,11 @@ namespace Playback.Tests
             }));
             Assert.Equal(Q.Q360p, await Ui(async () =>
             {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
                 try { await h.OpenVideo(new YouTubeEntry { ID = "tvxNoInfo04" }, Q.Q720p, TimeSpan.Zero); } catch (NonCriticalVideoHandlerException) { }
                 return await h.OpenVideo(new YouTubeEntry { ID = "tvxVevo0002" }, Q.Q360p, TimeSpan.Zero);
             }));
-            Assert.Equal(("tvxVevo0002", Q.Q360p), (h.CurrentEntry.ID, h.CurrentQuality));
+            Assert.Equal(("tvxVevo0002", Q.Q360p, "12.5"), (h.CurrentEntry.ID, h.CurrentQuality, await js("player.getVolume()")));
         }
 
         [Theory]

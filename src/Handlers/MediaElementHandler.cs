@@ -463,8 +463,9 @@ namespace myTube.Playback.Handlers
                 watch = decipher = true;
             }
             seekTo = seekToOnOpen;
-            // A fresh completion source is made for each open; reopens for a quality change reuse
-            // the current one.
+            // A fresh completion source is made for each open, the earlier one cancelled if still
+            // pending; reopens for a quality change reuse the current one.
+            tcs.TrySetCanceled();
             tcs = new TaskCompletionSource<YouTubeQuality>();
             
             // Not awaited: the returned task completes from VideoElement_MediaOpened or faults

@@ -452,9 +452,9 @@ namespace myTube.Playback.Handlers
                             audioPlayer.Source = MediaSource.CreateFromUri(linkConstructor.ToUri());
                         }
                     }
-                    catch (Exception)
+                    catch (Exception reopenException)
                     {
-                        Helper.Write(Tag, $"Exception when trying to re-open failed audio: {ex}");
+                        Helper.Write(Tag, $"Exception when trying to re-open failed audio: {reopenException}");
                     }
                 }
             }
@@ -841,8 +841,8 @@ namespace myTube.Playback.Handlers
 
         /// <summary>
         /// A composition surface is only provided when no MediaPlayerElement is in use. It is
-        /// recreated whenever the video player instance has changed, under surfaceLock so
-        /// DestroyMediaPlayerBrushOverride cannot dispose it in between.
+        /// recreated, and the old one disposed, whenever the video player instance has changed,
+        /// under surfaceLock so DestroyMediaPlayerBrushOverride cannot dispose it in between.
         /// </summary>
         protected override object GetMediaPlayerBrushOverride()
         {
@@ -854,6 +854,7 @@ namespace myTube.Playback.Handlers
                     {
                         if (surface == null || surface.MediaPlayer != videoPlayer)
                         {
+                            surface?.Dispose();
                             surface = videoPlayer.GetSurface(Telvimex.Extensions.UI.GetCompositor(Window.Current));
                         }
                     }
@@ -1040,7 +1041,7 @@ namespace myTube.Playback.Handlers
         /// <summary>
         /// The returned task is completed with the opened quality in videoPlayer_MediaOpened or
         /// faulted in tryNext. A new source is made on every call, so an earlier caller's task is
-        /// not completed by this open.
+        /// not completed by this open: if still pending, it is cancelled.
         /// </summary>
         protected override Task<TelvimexTube.YouTubeQuality> OpenVideoOverride(
             TelvimexTube.YouTubeEntry entry,
@@ -1067,6 +1068,7 @@ namespace myTube.Playback.Handlers
             }
 
             this.seekTo = seekToOnOpen;
+            tcs.TrySetCanceled();
             tcs = new TaskCompletionSource<YouTubeQuality>(); // <-- reset this regardless
             // This is not awaited. Its result reaches callers only through tcs.
             open(entry, quality, loadOrder);
@@ -1482,7 +1484,7 @@ namespace myTube.Playback.Handlers
                                     Helper.Write(Tag, "Adaptive media soruce was preloaded");
                                 }
 
-                                if (video.Bitrate > 0)
+                                if (ams != null && video.Bitrate > 0)
                                 {
                                     // Setting the minimum, maximum and initial bitrate to the
                                     // chosen stream's bitrate pins the adaptive source to that one

@@ -459,6 +459,7 @@ namespace myTube.Playback.Handlers
             this.attemptedQuality = quality;
             this.attemptedEntry = entry;
 
+            openTCS?.TrySetCanceled();
             openTCS = new TaskCompletionSource<YouTubeQuality>(TaskCreationOptions.RunContinuationsAsynchronously);
 
             URLConstructor uc = new URLConstructor("ms-appx-web:///HTML/PlayerPage.html");

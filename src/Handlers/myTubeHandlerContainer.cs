@@ -152,7 +152,7 @@ namespace myTube.Playback.Handlers
         protected override async Task DeregisterOverride()
         {
             destroyContent();
-            currentHandler?.Deregister();
+            await (currentHandler != null ? currentHandler.Deregister() : Task.CompletedTask);
         }
         protected override Task NextOverride()
         {

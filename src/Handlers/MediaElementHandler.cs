@@ -77,7 +77,6 @@ namespace myTube.Playback.Handlers
             {
                 if (VideoElement != null)
                 {
-                    var x = VideoElement.NaturalDuration;
                     if (VideoElement.NaturalDuration.HasTimeSpan)
                         return VideoElement.NaturalDuration.TimeSpan;
                 }
@@ -100,7 +99,6 @@ namespace myTube.Playback.Handlers
             }
             set
             {
-                var x = VideoElement.Position;
                 VideoElement.Position = value;
             }
         }
@@ -212,11 +210,10 @@ namespace myTube.Playback.Handlers
             // as the reference clock. Gaps up to MaxAudioDistance (50 ms) are tolerated.
             if (Math.Abs(diff) > MaxAudioDistance)
             {
-                double mul = 1;
                 // The offset is doubled and rounded by MyMath.Round to a step of .25, so the
                 // correction grows in steps rather than jittering with every small change in the
                 // measured gap.
-                mul = 1 + MyMath.Round(Math.Abs(diff * 2), .25);                
+                double mul = 1 + MyMath.Round(Math.Abs(diff * 2), .25);                
                 // A positive diff means the video is ahead of the audio, so the multiplier is
                 // inverted to slow the video down; a negative diff leaves it above 1 so the video
                 // speeds up. For example, a diff of 0.3 s doubles to 0.6; if that rounds to 0.5,
@@ -570,7 +567,7 @@ namespace myTube.Playback.Handlers
                     createUriSource = true;
                     // The adaptive path needs the setting on (the default), a video-only MP4 stream and an
                     // index range longer than one byte.
-                    if(Settings.UseAdaptiveMediaSource.GetValueOrDefault(true)  && urlInfo.Encoding == MediaEncoding.Video0TrackMP4 && urlInfo.IndexRange != null && urlInfo.IndexRange.Value.Length > (long)1)
+                    if(Settings.UseAdaptiveMediaSource.GetValueOrDefault(true)  && urlInfo.Encoding == MediaEncoding.Video0TrackMP4 && urlInfo.IndexRange != null && urlInfo.IndexRange.Value.Length > 1)
                     {
                         try
                         {
@@ -731,8 +728,7 @@ namespace myTube.Playback.Handlers
                 if (castingConnection != null)
                 {
                     // Casting sends the video element's own source to the device.
-                    var result = await castingConnection.RequestStartCastingAsync(VideoElement.GetAsCastingSource());
-                    return result;
+                    return await castingConnection.RequestStartCastingAsync(VideoElement.GetAsCastingSource());
                 }
             }
             catch

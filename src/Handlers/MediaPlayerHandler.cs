@@ -9,7 +9,6 @@ using Windows.Media;
 using Windows.Media.Core;
 using Windows.Media.Playback;
 using Windows.Media.Streaming.Adaptive;
-using Windows.Storage;
 using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
@@ -232,7 +231,7 @@ namespace myTube.Playback.Handlers
                 timer.Stop();
                 if (videoPlayer.PlaybackSession.PlaybackRate != PlaybackRate)
                 {
-                    videoPlayer.PlaybackSession.PlaybackRate = (float)PlaybackRate;
+                    videoPlayer.PlaybackSession.PlaybackRate = PlaybackRate;
                 }
                 return;
             }
@@ -287,7 +286,7 @@ namespace myTube.Playback.Handlers
                 timer.Stop();
                 if (videoPlayer.PlaybackSession.PlaybackRate != PlaybackRate)
                 {
-                    videoPlayer.PlaybackSession.PlaybackRate = (float)PlaybackRate;
+                    videoPlayer.PlaybackSession.PlaybackRate = PlaybackRate;
                 }
                 return;
             }
@@ -336,7 +335,7 @@ namespace myTube.Playback.Handlers
                 if (videoPlayer.PlaybackSession.PlaybackRate != PlaybackRate)
                 {
                     Helper.Write(syncTag, $"Setting playback rate to user-specified rate of {PlaybackRate}");
-                    videoPlayer.PlaybackSession.PlaybackRate = (float)PlaybackRate;
+                    videoPlayer.PlaybackSession.PlaybackRate = PlaybackRate;
                 }
 
                 Helper.Write(syncTag, $"Ending sync enforcement as playback is synchrinized within {MaxAudioDistance} seconds");
@@ -666,14 +665,14 @@ namespace myTube.Playback.Handlers
             {
                 Telvimex.Extensions.Foundation.Stop(timer);
             }
-            videoPlayer.PlaybackSession.PlaybackRate = (float)PlaybackRate;
+            videoPlayer.PlaybackSession.PlaybackRate = PlaybackRate;
             if (videoPlayer.Volume != Volume)
             {
                 videoPlayer.Volume = Volume;
             }
             if (audioPlayer != null)
             {
-                audioPlayer.PlaybackSession.PlaybackRate = (float)PlaybackRate;
+                audioPlayer.PlaybackSession.PlaybackRate = PlaybackRate;
                 if (audioPlayer.Volume != Volume)
                 {
                     audioPlayer.Volume = Volume;
@@ -696,7 +695,7 @@ namespace myTube.Playback.Handlers
             {
                 // Every enum value the info has is offered. A saved or unknown source offers only
                 // the attempted quality.
-                var allQuals = ((IEnumerable<YouTubeQuality>)Enum.GetValues(typeof(YouTubeQuality))).Cast<YouTubeQuality>();
+                var allQuals = Enum.GetValues(typeof(YouTubeQuality)).Cast<YouTubeQuality>();
                 var qualList = new List<YouTubeQuality>();
                 foreach (YouTubeQuality qual in allQuals)
                 {
@@ -797,8 +796,8 @@ namespace myTube.Playback.Handlers
                 videoPlayer.SetUriSource(null);
                 audioPlayer?.SetUriSource(null);
                 audio = false;
-                timer.Change(-1, -1);
-                syncEnforcerTimer.Change(-1, -1);
+                timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                syncEnforcerTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
                 provider.RegisterAdaptiveMediaSource(null);
             }
             DestroyMediaPlayerBrush();
@@ -1034,8 +1033,7 @@ namespace myTube.Playback.Handlers
             // The result comes from videoPlayer_MediaOpened, which completes qualityTcs with the
             // quality that actually opened. This can be lower than the one requested, because
             // open() downgrades to what the info has.
-            TelvimexTube.YouTubeQuality newQual = await qualityTcs.Task;
-            return newQual;
+            return await qualityTcs.Task;
         }
 
         /// <summary>
@@ -1140,7 +1138,7 @@ namespace myTube.Playback.Handlers
 
                       info.Allow60FPS = true;
 
-                      var allQuals = ((IEnumerable<YouTubeQuality>)Enum.GetValues(typeof(YouTubeQuality))).Cast<YouTubeQuality>();
+                      var allQuals = Enum.GetValues(typeof(YouTubeQuality)).Cast<YouTubeQuality>();
                       var urls = new List<VideoUrlInfo>();
                       foreach (YouTubeQuality qual in allQuals)
                       {
@@ -1225,8 +1223,7 @@ namespace myTube.Playback.Handlers
                     if (quality != YouTubeQuality.Audio)
                     {
                         UpdateThumbnail((Uri)null);
-                        var def = transfer.GetTransferState(entry.ID, TransferType.Video);
-                        var state = await def;
+                        var state = await transfer.GetTransferState(entry.ID, TransferType.Video);
                         if (state == TransferManager.State.Downloaded)
                         {
                             var info = transfer.GetTransferInfo(entry);
@@ -1236,7 +1233,6 @@ namespace myTube.Playback.Handlers
                                 Helper.Write(Tag, $"Video is saved, Adaptive: {info.IsAdaptive}");
 
                                 var storageFile = await info.GetVideoStorageFile();
-                                StorageFile asStorageFile = storageFile;
 
                                 // A saved adaptive download keeps audio in its own file, so it
                                 // needs the second player and the sync timers.
@@ -1267,7 +1263,7 @@ namespace myTube.Playback.Handlers
                                 this.quality = attemptedQuality = YouTubeQuality.Saved;
                                 attemptedInfo = null;
                                 
-                                videoPlayer.SetFileSource(asStorageFile);
+                                videoPlayer.SetFileSource(storageFile);
                                 // This return skips the online path entirely. MediaOpened, or
                                 // MediaFailed followed by tryNext, completes the open later.
                                 return;
@@ -1288,8 +1284,7 @@ namespace myTube.Playback.Handlers
                     }
                     else
                     {
-                        var def = transfer.GetTransferState(entry.ID, TransferType.Background);
-                        var state = await def;
+                        var state = await transfer.GetTransferState(entry.ID, TransferType.Background);
                         if (state == TransferManager.State.Downloaded)
                         {
                             var info = transfer.GetTransferInfo(entry);
@@ -1652,7 +1647,7 @@ namespace myTube.Playback.Handlers
 
 
             // Cancel the timer
-            timer.Change(-1, -1);
+            timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 
             State = VideoHandlerState.Ended;
         }
@@ -1718,7 +1713,7 @@ namespace myTube.Playback.Handlers
                     if (canvasAspectRatio >= aspectRatio)
                     {
                         // Width is equal
-                        var mult = (double)width / size.Width;
+                        var mult = width / size.Width;
                         // proportional height to width 
                         size.Width = width;
                         size.Height *= mult;
@@ -1727,7 +1722,7 @@ namespace myTube.Playback.Handlers
                     if (canvasAspectRatio <= aspectRatio)
                     {
                         // Height is equal
-                        var mult = (double)height / size.Height;
+                        var mult = height / size.Height;
                         size.Height = height;
                         size.Width *= mult;
                     }

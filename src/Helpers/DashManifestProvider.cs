@@ -80,7 +80,6 @@ namespace myTube.Playback.Helpers
 
 			// This method owns the stream and disposes it on every path, including success,
 			// failure and a thrown exception.
-			var streamRaii = manifestStream;
 			try
 			{
 				// This is a fallback base URI, used when no IPv4 address can be resolved.
@@ -126,7 +125,7 @@ namespace myTube.Playback.Helpers
 			}
 			finally
 			{
-				streamRaii?.Dispose();
+				manifestStream.Dispose();
 			}
 		}
 

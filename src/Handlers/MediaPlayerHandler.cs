@@ -1378,7 +1378,7 @@ namespace myTube.Playback.Handlers
                     this.attemptedInfo = info;
                     info.Allow60FPS = true;
 
-                    // When the info lacks the audio-only quality, a Audio request becomes a
+                    // When the info lacks the audio-only quality, an Audio request becomes a
                     // normal 360p video open.
                     if (quality == YouTubeQuality.Audio && !info.HasQuality(YouTubeQuality.Audio))
                     {
@@ -1533,10 +1533,10 @@ namespace myTube.Playback.Handlers
                     props.MusicProperties.AlbumArtist = entry.AuthorDisplayName;
                     props.MusicProperties.Artist = entry.AuthorDisplayName;
                     props.MusicProperties.Title = entry.Title;
-                    Uri tnq = entry.Thumbnails[ThumbnailQuality.High];
-                    if (tnq != null)
+                    Uri thumbnailUri = entry.Thumbnails[ThumbnailQuality.High];
+                    if (thumbnailUri != null)
                     {
-                        props.Thumbnail = Windows.Storage.Streams.RandomAccessStreamReference.CreateFromUri(tnq);
+                        props.Thumbnail = Windows.Storage.Streams.RandomAccessStreamReference.CreateFromUri(thumbnailUri);
                     }
 
                     mpi.ApplyDisplayProperties(props);

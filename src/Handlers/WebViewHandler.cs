@@ -520,7 +520,7 @@ namespace myTube.Playback.Handlers
 
         /// <summary>
         /// Inverse of qualityToString, but one-way lossy: "highres" always maps back to Q2160p60fps
-        /// and "hd720" to p720, whatever was requested.
+        /// and "hd720" to Q720p, whatever was requested.
         /// </summary>
         private YouTubeQuality? stringToQuality(string qual)
         {

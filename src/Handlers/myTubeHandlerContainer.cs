@@ -134,13 +134,13 @@ namespace myTube.Playback.Handlers
                 mediaPlayerSprite.Size = new Vector2((float)width, (float)height);
             }
 
-            var n = DisplayInformation.GetForCurrentView();
+            var displayInformation = DisplayInformation.GetForCurrentView();
             if (CurrentVideoHandler != null)
             {
                 try
                 {
                     // Any exception from the handler's SetSize is swallowed.
-                    CurrentVideoHandler.SetSize(new Size(width * n.RawPixelsPerViewPixel, height * n.RawPixelsPerViewPixel));
+                    CurrentVideoHandler.SetSize(new Size(width * displayInformation.RawPixelsPerViewPixel, height * displayInformation.RawPixelsPerViewPixel));
                 }
                 catch { } // Cheap hack
             }

@@ -61,14 +61,14 @@ namespace myTube.Playback.Helpers
 
 		public async Task<AdaptiveMediaSource> GetAdaptiveMediaSource(YouTubeEntry entry, bool registerMediaSource, params VideoUrlInfo[] urls)
 		{
-			var m = await GetManifestStream(entry, urls);
-			return await GetAdaptiveMediaSource(m, registerMediaSource);
+			var manifestStream = await GetManifestStream(entry, urls);
+			return await GetAdaptiveMediaSource(manifestStream, registerMediaSource);
 		}
 
 		public async Task<AdaptiveMediaSource> GetAdaptiveMediaSource(DashManifest manifest, bool registerMediaSource)
 		{
-			var m = await GetManifestStream(manifest);
-			return await GetAdaptiveMediaSource(m, registerMediaSource);
+			var manifestStream = await GetManifestStream(manifest);
+			return await GetAdaptiveMediaSource(manifestStream, registerMediaSource);
 		}
 
 		public async Task<AdaptiveMediaSource> GetAdaptiveMediaSource(IInputStream manifestStream, bool registerMediaSource)

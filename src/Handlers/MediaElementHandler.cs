@@ -213,7 +213,7 @@ namespace myTube.Playback.Handlers
                 // The offset is doubled and rounded by MyMath.Round to a step of .25, so the
                 // correction grows in steps rather than jittering with every small change in the
                 // measured gap.
-                double mul = 1 + MyMath.Round(Math.Abs(diff * 2), .25);                
+                double mul = 1 + MyMath.Round(Math.Abs(diff * 2), .25);
                 // A positive diff means the video is ahead of the audio, so the multiplier is
                 // inverted to slow the video down; a negative diff leaves it above 1 so the video
                 // speeds up. For example, a diff of 0.3 s doubles to 0.6; if that rounds to 0.5,

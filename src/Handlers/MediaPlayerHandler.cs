@@ -796,8 +796,8 @@ namespace myTube.Playback.Handlers
                 videoPlayer.SetUriSource(null);
                 audioPlayer?.SetUriSource(null);
                 audio = false;
-                timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
-                syncEnforcerTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                timer.Stop();
+                syncEnforcerTimer.Stop();
                 provider.RegisterAdaptiveMediaSource(null);
             }
             DestroyMediaPlayerBrush();
